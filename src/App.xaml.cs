@@ -29,6 +29,9 @@ public partial class App : Application
 
         DispatcherUnhandledException += OnUnhandled;
 
+        // .NET has the receipt printer's code pages 857 and 1254 only through this provider.
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+
         // Dump mode runs before the single-instance check and the licence check. The output folder
         // is the argument after the flag, or the temp folder if it is missing.
         var dump = e.Args.FirstOrDefault(a => a is "--dump-print-preview" or "--dump-ui");

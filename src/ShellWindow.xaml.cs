@@ -566,7 +566,7 @@ public partial class ShellWindow : Window
             var list = await TalrivoApi.ListBackupsAsync();
             if (list.Count == 0) { status.Text = "Bulutta yedek bulunamadı."; return; }
             var choice = Views.Dialogs.Choose(this, "Geri yüklenecek yedek",
-                list.Select(b => $"{Ui.Fmt.Local(b.At * 1000):dd.MM.yyyy HH:mm}  ·  {b.Size / 1024} KB  ·  {b.Kind ?? "?"}").ToList());
+                list.Select(b => $"{Ui.Fmt.Local(b.CreatedAt * 1000):dd.MM.yyyy HH:mm}  ·  {b.Size / 1024} KB  ·  {b.DeviceName}").ToList());
             if (choice < 0) return;
             var data = await TalrivoApi.DownloadBackupAsync(list[choice].Id);
             if (data == null) { status.Text = "Yedek indirilemedi."; return; }

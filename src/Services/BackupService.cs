@@ -54,7 +54,7 @@ public static class BackupService
         var data = await Task.Run(() => CreateEncrypted(password));
         var meta = await Task.Run(CollectMetaJson);
         var result = await TalrivoApi.UploadBackupAsync(data, Sha256Hex(data), kind, meta);
-        if (result.Ok)
+        if (result.Item1)
         {
             // Set only after a successful upload, so a failure is retried when next due.
             AppSettings.Current.LastCloudBackupAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();

@@ -69,7 +69,7 @@ public static class CustomerDialogs
         list.MouseDoubleClick += (_, _) => Pick();
         list.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) Pick(); };
 
-        var addNew = Dialogs.Button("Yeni müşteri ekle ve seç");
+        var addNew = Dialogs.Button("Yeni müşteri ekle ve seç", false);
         addNew.HorizontalAlignment = HorizontalAlignment.Left;
         addNew.Margin = new Thickness(0, 8, 0, 0);
         // A blank name is refused here. The phone may be empty, and no check is made for an
@@ -96,7 +96,7 @@ public static class CustomerDialogs
         Grid.SetColumn(phoneBlock, 2);
         addGrid.Children.Add(phoneBlock);
 
-        var cancel = Dialogs.Button("Vazgeç");
+        var cancel = Dialogs.Button("Vazgeç", false);
         cancel.Click += (_, _) => window.DialogResult = false;
         var ok = Dialogs.Button("Deftere yaz", primary: true);
         ok.Click += (_, _) => Pick();
@@ -132,7 +132,7 @@ public static class CustomerDialogs
         var error = new TextBlock { Foreground = Danger };
         Customer? saved = null;
 
-        var cancel = Dialogs.Button("Vazgeç");
+        var cancel = Dialogs.Button("Vazgeç", false);
         cancel.Click += (_, _) => window.DialogResult = false;
         var ok = Dialogs.Button("Kaydet", primary: true);
         ok.Click += (_, _) =>
@@ -189,7 +189,7 @@ public static class CustomerDialogs
 
         amount.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) TrySave(); };
 
-        var cancel = Dialogs.Button("Vazgeç");
+        var cancel = Dialogs.Button("Vazgeç", false);
         cancel.Click += (_, _) => window.DialogResult = false;
         var ok = Dialogs.Button("Tahsil et", primary: true);
         ok.Click += (_, _) => TrySave();

@@ -173,7 +173,7 @@ public partial class CustomersView : UserControl
         lines.Add(ReceiptLine.EqualsBar());
         lines.Add(ReceiptLine.Center("VERESİYE EKSTRESİ", bold: true));
         lines.Add(ReceiptLine.Center(System.DateTime.Now.ToString("dd.MM.yyyy HH:mm"), false, true));
-        lines.Add(ReceiptLine.Row("Müşteri", c.Name, boldRight: true));
+        lines.Add(ReceiptLine.Row("Müşteri", c.Name, bold: true));
         if (c.Phone.Length > 0) lines.Add(ReceiptLine.Row("Telefon", c.Phone));
         lines.Add(ReceiptLine.Dash());
         // Takes the latest 30 entries and reverses them to print oldest first. The total line uses

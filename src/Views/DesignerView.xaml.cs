@@ -110,8 +110,8 @@ public partial class DesignerView : UserControl
 
         // With no fields there is nothing to keep, so the ready layout is used without asking.
         // Cancel gives null and aborts before anything changes.
-        var relayout = _current.Fields.Count == 0
-            || MessageBox.Show(Window.GetWindow(this),
+        var relayout = _current.Fields.Count == 0 ? (bool?)true
+            : MessageBox.Show(Window.GetWindow(this),
                 "Alanlar yeni boyuta otomatik yerleştirilsin mi?\n\nEvet: hazır yerleşim\nHayır: mevcut alanlar orantılı büyütülüp küçültülür",
                 "Talrivo", MessageBoxButton.YesNoCancel, MessageBoxImage.Question) switch
             {

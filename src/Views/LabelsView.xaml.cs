@@ -141,14 +141,14 @@ namespace Talrivo.Desktop.Views
 
         private void OnSizesClick(object sender, RoutedEventArgs e)
         {
-            var choice = LabelSizeDialog.Show(Window.GetWindow(this), forSheet: Mode == "a4");
+            var choice = LabelSizeDialog.Show(Window.GetWindow(this), sheets: Mode == "a4");
             if (choice != null) UseSize(choice);
         }
 
         private void OnSheetClick(object sender, RoutedEventArgs e)
         {
             if (RejectSheet()) return;
-            var choice = LabelSizeDialog.Show(Window.GetWindow(this), forSheet: true);
+            var choice = LabelSizeDialog.Show(Window.GetWindow(this), sheets: true);
             if (choice != null) UseSize(choice);
         }
 
@@ -403,7 +403,7 @@ namespace Talrivo.Desktop.Views
                 ? LabelQueue.Items.Select(r => r.Item).ToList()
                 : new System.Collections.Generic.List<LabelItem> { LabelItem.Sample() };
 
-            var path = PrintExport.AskPath("Etiketleri kaydet", "talrivo-etiket-" + System.DateTime.Now.ToString("yyyyMMdd-HHmm"), pdf: true);
+            var path = PrintExport.AskPath("Etiketleri kaydet", "talrivo-etiket-" + System.DateTime.Now.ToString("yyyyMMdd-HHmm"), preferPdf: true);
             if (path == null) return;
 
             try

@@ -489,7 +489,7 @@ namespace Talrivo.Desktop.Views
             {
                 if (!SaveForm()) return false;
                 var path = PrintExport.AskPath("Fişi kaydet",
-                    $"talrivo-fis-{DateTime.Now:yyyyMMdd-HHmm}", pdf: true);
+                    $"talrivo-fis-{DateTime.Now:yyyyMMdd-HHmm}", preferPdf: true);
                 if (path == null) return false;
                 ReceiptPrinter.Export(ReceiptPrinter.SampleSale(), path);
                 return true;
@@ -502,7 +502,7 @@ namespace Talrivo.Desktop.Views
             {
                 if (!SaveForm()) return false;
                 var path = PrintExport.AskPath("Etiketi kaydet",
-                    $"talrivo-etiket-{DateTime.Now:yyyyMMdd-HHmm}", pdf: true);
+                    $"talrivo-etiket-{DateTime.Now:yyyyMMdd-HHmm}", preferPdf: true);
                 if (path == null) return false;
                 // ZPL has no file or preview form of its own, so it is exported through the
                 // Windows driver rendering. A4 and windows pass through unchanged.

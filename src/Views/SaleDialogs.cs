@@ -239,7 +239,7 @@ public static class SaleDialogs
         {
             // Reprint leaves the dialog open. Its message is still returned when the window is
             // closed.
-            try { Printing.ReceiptPrinter.Print(sale, alreadyPaid: false); message = $"Fiş #{sale.Id} yeniden yazdırıldı."; }
+            try { Printing.ReceiptPrinter.Print(sale, openDrawer: false); message = $"Fiş #{sale.Id} yeniden yazdırıldı."; }
             catch (Exception ex) { MessageBox.Show(w, "Fiş yazdırılamadı: " + ex.Message, "Talrivo", MessageBoxButton.OK, MessageBoxImage.Warning); }
         };
 
@@ -707,7 +707,7 @@ public static class SaleDialogs
             if (Selected() is not { } p) return;
             // re-read so the editor opens with the stored values
             if (ProductRepository.Find(p.Barcode) is not { } fresh) return;
-            new ProductEditorWindow(fresh) { Owner = w }.ShowDialog();
+            new ProductEditorWindow(fresh, false) { Owner = w }.ShowDialog();
             Load(fresh.Barcode);
         }
         void Remove()

@@ -618,8 +618,8 @@ public partial class SalesView : UserControl
     {
         // Silme, adet ve indirim düğmeleri de "satır" sayılıyordu; üzerlerine tıklayınca
         // hem o işlem hem de fiyat düzenleme açılıyordu.
-        if (e.OriginalSource.Ancestor<ButtonBase>() != null) return;
-        if (e.OriginalSource.Ancestor<DataGridRow>()?.Item is CartLine line) EditPrice(line);
+        if (VisualTree.Ancestor<ButtonBase>(e.OriginalSource) != null) return;
+        if (VisualTree.Ancestor<DataGridRow>(e.OriginalSource)?.Item is CartLine line) EditPrice(line);
     }
 
     private void OnCartKeyDown(object sender, KeyEventArgs e)
@@ -770,7 +770,7 @@ public partial class SalesView : UserControl
         if (Cart.Count == 0) return;
         if (Cart.Any(l => l.Loading)) { Status("Fiyatlar yükleniyor, bir saniye…"); return; }
         if (Cart.Any(l => l.NeedsPrice)) { Sounds.Error(); Status("Fiyatı olmayan satır var. Çift tıklayıp fiyat girin."); return; }
-        if (!LicenseManager.CanOperate) { Sounds.Error(); Status("Abonelik süresi dolmuş. Ayarlar → Lisans bölümünden yenileyin."); return; }
+        if (!Talrivo.Desktop.License.LicenseManager.CanOperate) { Sounds.Error(); Status("Abonelik süresi dolmuş. Ayarlar → Lisans bölümünden yenileyin."); return; }
 
         var discount = DiscountTotal;
         var total = ItemsTotal - discount;
@@ -1008,7 +1008,7 @@ public partial class SalesView : UserControl
         if (sale == null) { Status("Henüz satış yok."); return; }
         try
         {
-            ReceiptPrinter.Print(sale, copy: false);
+            ReceiptPrinter.Print(sale, openDrawer: false);
             Status($"Fiş #{sale.Id} yeniden yazdırıldı.");
         }
         catch (System.Exception ex)

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Talrivo.Desktop.License;
 using Newtonsoft.Json.Linq;
@@ -17,6 +18,9 @@ public sealed class UpdateInfo
     public bool Mandatory { get; set; }
     public string? Notes { get; set; }
     public string Url { get; set; } = "";
+    /// <summary>SHA-256 of the installer (hex), signed by the maker's key in Signature.</summary>
+    public string Sha256 { get; set; } = "";
+    public string? Signature { get; set; }
 }
 
 /// <summary>Güncelleme denetimi, kurulum dosyasının indirilmesi ve başlatılması. Bağlantı
@@ -64,6 +68,8 @@ public static class UpdateService
                 Mandatory = obj.Value<bool?>("mandatory") ?? false,
                 Notes = obj.Value<string>("notes"),
                 Url = obj.Value<string>("url") ?? "",
+                Sha256 = obj.Value<string>("sha256") ?? "",
+                Signature = obj.Value<string>("signature"),
             };
             // Only a strictly newer version with a download address counts as an update.
             if (!System.Version.TryParse(info.Version, out var offered) || info.Url.Length == 0
@@ -82,7 +88,9 @@ public static class UpdateService
         }
     }
 
-    /// <summary>Saves the installer to the temp folder, reporting progress as a 0..1 fraction.</summary>
+    /// <summary>Saves the installer to the temp folder, reporting progress as a 0..1 fraction. A file
+    /// whose SHA-256 differs from the announced one, or whose signature does not verify, is deleted
+    /// and never run.</summary>
     public static async Task<string> DownloadAsync(UpdateInfo info, IProgress<double> progress)
     {
         using HttpResponseMessage response = await BigHttp.GetAsync(info.Url, HttpCompletionOption.ResponseHeadersRead);
@@ -104,7 +112,18 @@ public static class UpdateService
             }
         }
         progress.Report(1);
-        return path;
+
+        await using (var file = File.OpenRead(path))
+        {
+            string hash = Convert.ToHexString(await SHA256.HashDataAsync(file));
+            if (string.Equals(hash, info.Sha256, StringComparison.OrdinalIgnoreCase)
+                && LicenseToken.VerifyDetached(info.Sha256, info.Signature!))
+            {
+                return path;
+            }
+        }
+        File.Delete(path);
+        throw new InvalidDataException("İndirilen kurulum dosyası doğrulanamadı.");
     }
 
     /// <summary>Runs the installer with elevation; a refused prompt throws Win32Exception.</summary>

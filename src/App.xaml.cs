@@ -56,11 +56,12 @@ public partial class App : Application
         }
 
         // The mutex is created already owned. A later copy waits up to 5 s for the earlier one to
-        // release it, then gives up.
+        // release it (OnExit), then gives up; a copy that gives up owns nothing to release.
         _singleInstance = new Mutex(true, @"Local\Talrivo.Desktop.SingleInstance", out var firstInstance);
         if (!firstInstance && !_singleInstance.WaitOne(TimeSpan.FromSeconds(5)))
         {
             MessageBox.Show("Talrivo zaten açık.", "Talrivo", MessageBoxButton.OK, MessageBoxImage.Information);
+            _singleInstance = null;
             Shutdown();
             return;
         }
@@ -154,6 +155,7 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         HubServer.Stop();
+        _singleInstance?.ReleaseMutex();
         _singleInstance?.Dispose();
         base.OnExit(e);
     }

@@ -602,7 +602,7 @@ public partial class ShellWindow : Window
                 "Mevcut veriler .before-restore uzantısıyla saklanır.", "Talrivo", MessageBoxButton.YesNo, MessageBoxImage.Question)
             == MessageBoxResult.Yes)
         {
-            System.Diagnostics.Process.Start(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            System.Diagnostics.Process.Start(Environment.ProcessPath!);
             Application.Current.Shutdown();
         }
         else status.Text = "Yedek, Talrivo bir sonraki açılışta uygulanacak.";

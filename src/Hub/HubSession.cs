@@ -302,7 +302,7 @@ namespace Talrivo.Desktop.Hub
                     var known = barcode.Length > 0 ? ProductRepository.Find(barcode) : null;
                     return new SaleLine
                     {
-                        Barcode = barcode,
+                        Barcode = known?.Barcode ?? barcode,
                         Name = i.Value<string>("name") ?? "Ürün",
                         Unit = i.Value<string>("unit") ?? "adet",
                         UnitPriceKurus = price,

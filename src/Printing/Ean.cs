@@ -7,7 +7,7 @@ namespace Talrivo.Desktop.Printing
     {
         /// <summary>
         /// Weights run 3, 1, 3… from the rightmost data digit; the check digit tops the sum up to
-        /// a multiple of ten. "869000000001" gives '7'.
+        /// a multiple of ten. "869000000001" gives '2'.
         /// </summary>
         public static char CheckDigit(string digits)
         {

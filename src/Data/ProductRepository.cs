@@ -168,10 +168,10 @@ INNER JOIN (
     WHERE s.canceled = 0 AND s.createdAt >= $since AND si.barcode != ''
     GROUP BY si.barcode
     ORDER BY q DESC
-    LIMIT $l
 ) t ON t.b = p.barcode
 WHERE p.isFavorite = 0
-ORDER BY t.q DESC",
+ORDER BY t.q DESC
+LIMIT $l",
             ("$since", since), ("$l", limit));
         return ReadAll(cmd);
     }

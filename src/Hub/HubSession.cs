@@ -64,8 +64,10 @@ namespace Talrivo.Desktop.Hub
                 // "hello", and a paired one is dropped after 60 seconds without any incoming data.
                 // The timer runs on a pool thread every second, so Dispose can happen while
                 // ReadAsync is pending. The read then fails and the catch below handles it.
+                // The hello limit counts from the connection, the idle limit from the last data.
                 TimeSpan limit = Authenticated ? IdleLimit : HelloLimit;
-                if (DateTime.UtcNow - _lastActivity > limit) Dispose();
+                DateTime from = Authenticated ? _lastActivity : ConnectedAt.ToUniversalTime();
+                if (DateTime.UtcNow - from > limit) Dispose();
             }, null, 1000, 1000);
             try
             {
@@ -80,7 +82,7 @@ namespace Talrivo.Desktop.Hub
                         // ends and the finally block disposes.
                         if (n <= 0) break;
                         // Activity is stamped once per received chunk, not per complete line. A
-                        // client that sends a long line slowly still counts as active.
+                        // paired client that sends a long line slowly still counts as active.
                         _lastActivity = DateTime.UtcNow;
                         for (int i = 0; i < n; i++)
                         {
@@ -120,9 +122,8 @@ namespace Talrivo.Desktop.Hub
         public void Dispose()
         {
             // The _closed flag keeps repeated Dispose calls from the watchdog, the read loop and
-            // the handlers from invoking _onClose again once it is already set.
-            if (_closed) return;
-            _closed = true;
+            // the handlers from invoking _onClose again; it is set atomically, so only one caller passes.
+            if (System.Threading.Interlocked.Exchange(ref _closed, true)) return;
             try { _stream.Dispose(); } catch (IOException) { }
             _onClose?.Invoke();
         }
@@ -254,8 +255,12 @@ namespace Talrivo.Desktop.Hub
             // will be sent again on the next sync that passes this "until" value as "since"; since
             // = 0 requests everything. At most 20000 rows are returned per call.
             long asOf = Db.Now();
+            var changed = ProductRepository.ChangedSince(since, 20000);
+            // A full page ends just before its last row's time, so the rows beyond the cap (and any
+            // that share that time) come with the next sync instead of being skipped.
+            if (changed.Count == 20000) asOf = changed[^1].UpdatedAt - 1;
             var rows = new JArray(
-                ProductRepository.ChangedSince(since, 20000).Select(p => (JToken)new JObject
+                changed.Select(p => (JToken)new JObject
                 {
                     ["barcode"] = p.Barcode, ["name"] = p.Name, ["priceKurus"] = p.PriceKurus,
                     ["stock"] = p.Stock, ["unit"] = p.Unit, ["updatedAt"] = p.UpdatedAt,

@@ -146,6 +146,15 @@ public class SaleTests
     }
 
     [Fact]
+    public void QuickButtons_AFavouriteTopSellerLeavesItsPlaceToTheNextSeller()
+    {
+        ProductRepository.SetFavorite("8690000000024", true);
+        SaleService.Complete(Sale(PaymentTypes.Cash, Line("8690000000024", 3000, 12000, 20), Line("8690000000017", 1000, 3000)), printReceipt: false);
+
+        Assert.Equal(new[] { "8690000000017" }, ProductRepository.Frequent(30, 1).Select(p => p.Barcode));
+    }
+
+    [Fact]
     public void ScanGuard_RefusesTheSameCodeWithinTheWindowOnly()
     {
         var settings = AppSettings.Current;

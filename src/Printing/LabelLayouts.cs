@@ -211,9 +211,16 @@ namespace Talrivo.Desktop.Printing
                 pairH = Math.Max(5.8, pairH - (4.6 - barH));
                 barH = b.Y + b.H - barY - pairH - priceH - 0.35;
             }
-            // Below 3.2 mm the barcode is omitted entirely.
+            // Below 3.2 mm the barcode is omitted entirely. Where even the name and both price rows
+            // do not fit (80x22), the two price rows shrink alike until they start below the name.
             if (barH >= 3.2)
                 fields.Add(Barcode(b.X, barY, b.W, barH));
+            else if (barH < 0)
+            {
+                double fit = (pairH + priceH + barH) / (pairH + priceH);
+                pairH *= fit;
+                priceH *= fit;
+            }
 
             double pairY = b.Y + b.H - priceH - pairH - 0.2;
             double oldW = b.W * 0.4;

@@ -46,6 +46,19 @@ public class LabelTests
     }
 
     [Fact]
+    public void Layouts_LongShelfStrip_KeepsBothPriceRowsBelowTheNameAndOnTheLabel()
+    {
+        var fields = LabelLayouts.Fields(80, 22);
+        var name = fields.Single(f => f.Kind == "name");
+
+        foreach (var row in fields.Where(f => f.Kind is "oldPrice" or "price" or "note" or "date"))
+        {
+            Assert.True(row.Y >= name.Y + name.H, $"{row.Kind} at {row.Y} mm runs into the name");
+            Assert.True(row.Y + row.H <= 22, $"{row.Kind} ends below the label");
+        }
+    }
+
+    [Fact]
     public void Templates_SeededSavedDefaultedAndDeleted()
     {
         var seeded = LabelTemplateRepository.All();

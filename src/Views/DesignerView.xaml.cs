@@ -324,9 +324,9 @@ public partial class DesignerView : UserControl
         {
             // Logo alanı: kayıtlı kurum logosu; yoksa gri "Logo" yazısı.
             using var img = Services.Shop.Logo();
-            // The logo is copied into a new Bitmap before the using block disposes img.
+            // ToBitmapSource makes a frozen copy before the using block disposes img.
             body = img != null
-                ? new Image { Source = BarcodeImages.ToBitmapSource(new System.Drawing.Bitmap(img)), Stretch = Stretch.Uniform }
+                ? new Image { Source = BarcodeImages.ToBitmapSource(img), Stretch = Stretch.Uniform }
                 : new TextBlock
                 {
                     Text = "Logo", FontSize = 10, Foreground = Brushes.Gray,
@@ -611,12 +611,14 @@ public partial class DesignerView : UserControl
         LabelTemplateRepository.Save(_current);
         _dirty = false;
         var id = _current.Id;
+        int selectedIndex = _selected == null ? -1 : _current.Fields.IndexOf(_selected);
         // _syncing makes the selection change from Reload return early, so _current is replaced
-        // only by the fresh clone below.
+        // only by the fresh clone below, where the selected field is picked again by its position.
         _syncing = true;
         Reload(id);
         _syncing = false;
         _current = _templates.First(t => t.Id == id).Clone();
+        _selected = selectedIndex >= 0 ? _current.Fields[selectedIndex] : null;
         Render();
         StatusText.Text = "Kaydedildi";
     }
@@ -687,7 +689,10 @@ public partial class DesignerView : UserControl
         // The default Id is written both to the repository and to AppSettings.
         AppSettings.Current.DefaultLabelTemplateId = _current.Id;
         AppSettings.Current.Save();
+        // As in Save, _syncing keeps the reselection from replacing _current, so unsaved edits stay.
+        _syncing = true;
         Reload(_current.Id);
+        _syncing = false;
         StatusText.Text = "Varsayılan şablon yapıldı";
     }
 

@@ -116,7 +116,7 @@ public static class SaleDialogs
         var w = Dialogs.Shell(owner, "İndirim", 470, 380);
         // With no current discount, percent mode is preselected. Amount mode is chosen only for an
         // existing amount-only discount.
-        var percent = new RadioButton { Content = "Yüzde (%)", FontSize = 14, Margin = new Thickness(0, 10, 18, 0), IsChecked = current is null || current.Percent > 0 };
+        var percent = new RadioButton { Content = "Yüzde (%)", FontSize = 14, Margin = new Thickness(0, 10, 18, 0), IsChecked = current is null || current.IsEmpty || current.Percent > 0 };
         var amount = new RadioButton { Content = "Tutar (TL)", FontSize = 14, Margin = new Thickness(0, 10, 0, 0), IsChecked = current is not null && current.Percent <= 0 && current.Amount > 0 };
         var box = new TextBox
         {
@@ -805,7 +805,7 @@ public static class SaleDialogs
         // Kilogram lines keep grams: 1.25 gives 1250. Piece lines round to a whole count first:
         // 2.6 gives 3000. Math.Round on decimal rounds halves to even, so 2.5 gives 2000. The
         // result never exceeds what is still returnable.
-        return Math.Min(line.Unit == "kg" ? (int)Math.Round(qty * 1000) : (int)Math.Round(qty) * 1000, left);
+        return (int)Math.Min(line.Unit == "kg" ? Math.Round(qty * 1000) : Math.Round(qty) * 1000, left);
     }
 
     /// <summary>A full-width button for the side column of the quick menu editor.</summary>

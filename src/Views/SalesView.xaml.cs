@@ -642,8 +642,10 @@ public partial class SalesView : UserControl
             ? ((decimal)line.QuantityMilli / 1000m).ToString("0.000", Fmt.Tr)
             : (line.QuantityMilli / 1000).ToString();
         var raw = Dialogs.Prompt(Window.GetWindow(this), "Miktar", suffix, current);
-        if (raw != null && decimal.TryParse(raw.Replace('.', ','), NumberStyles.Number, Fmt.Tr, out var v) && v > 0)
-            line.QuantityMilli = line.IsWeighed ? (int)Math.Round(v * 1000m) : (int)Math.Round(v) * 1000;
+        // A value that rounds to zero (half a piece) or past the int range leaves the line as it was.
+        if (raw != null && decimal.TryParse(raw.Replace('.', ','), NumberStyles.Number, Fmt.Tr, out var v)
+            && (line.IsWeighed ? Math.Round(v * 1000m) : Math.Round(v) * 1000) is > 0 and <= int.MaxValue and var q)
+            line.QuantityMilli = (int)q;
         FocusScan();
     }
 

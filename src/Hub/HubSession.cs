@@ -122,7 +122,8 @@ namespace Talrivo.Desktop.Hub
         public void Dispose()
         {
             // The _closed flag keeps repeated Dispose calls from the watchdog, the read loop and
-            // the handlers from invoking _onClose again; it is set atomically, so only one caller passes.
+            // the handlers from invoking _onClose again; it is set atomically, so only one caller
+            // passes.
             if (System.Threading.Interlocked.Exchange(ref _closed, true)) return;
             try { _stream.Dispose(); } catch (IOException) { }
             _onClose?.Invoke();

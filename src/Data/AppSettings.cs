@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 
 namespace Talrivo.Desktop.Data

@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace Talrivo.Desktop.Data;
 
 // Kasa hareketlerinin türleri.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.Data.Sqlite;
 
 namespace Talrivo.Desktop.Data
 {
@@ -17,7 +16,7 @@ namespace Talrivo.Desktop.Data
         {
             // Zero amounts are dropped, except for a "count" entry, which records a drawer count
             // even when it is zero.
-            if (amountKurus == 0 && kind != "count") return;
+            if (amountKurus == 0 && kind != CashKinds.Count) return;
             using var connection = Db.Open();
             Db.Exec(connection,
                 "INSERT INTO cash_moves (kind, amountKurus, note, createdAt) VALUES ($k, $a, $n, $t)",

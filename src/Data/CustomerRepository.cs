@@ -97,7 +97,7 @@ FROM customers c WHERE c.id = $id", ("$id", id));
             }
             // The cash move is written on its own connection after the ledger row, so the two
             // writes are not atomic.
-            if (cash) CashRepository.Add("collect", amountKurus, "Veresiye: " + customer.Name);
+            if (cash) CashRepository.Add(CashKinds.Collect, amountKurus, "Veresiye: " + customer.Name);
             Changed?.Invoke();
         }
 
@@ -151,7 +151,7 @@ FROM customer_ledger WHERE customerId = $c ORDER BY createdAt DESC, id DESC LIMI
                 entries.Add(new LedgerEntry
                 {
                     Id = reader.GetInt64(0), CustomerId = reader.GetInt64(1),
-                    SaleId = reader.IsDBNull(2) ? (long?)null : reader.GetInt64(2),
+                    SaleId = reader.IsDBNull(2) ? null : reader.GetInt64(2),
                     Kind = reader.GetString(3), AmountKurus = reader.GetInt64(4),
                     Note = reader.GetString(5), CreatedAt = reader.GetInt64(6)
                 });

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
 using System.Windows.Media.Imaging;
-using Microsoft.Data.Sqlite;
 
 namespace Talrivo.Desktop.Data;
 

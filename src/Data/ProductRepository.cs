@@ -253,7 +253,7 @@ LIMIT $l",
             UpdatedAt = r.GetInt64(7),
             IsFavorite = r.FieldCount > 8 && r.GetInt32(8) != 0,
             FavoriteSort = r.FieldCount > 9 && !r.IsDBNull(9) ? r.GetInt32(9) : 0,
-            Domestic = r.FieldCount > 10 && !r.IsDBNull(10) ? r.GetInt32(10) != 0 : (bool?)null
+            Domestic = r.FieldCount > 10 && !r.IsDBNull(10) ? r.GetInt32(10) != 0 : null
         });
         return list;
     }

@@ -20,14 +20,14 @@ namespace Talrivo.Desktop.License {
         /// TaskCanceledException and is treated as a network failure.
         /// </summary>
         private static readonly HttpClient Http = new HttpClient {
-            BaseAddress = new System.Uri(BaseUrl),
-            Timeout = System.TimeSpan.FromSeconds(15),
+            BaseAddress = new Uri(BaseUrl),
+            Timeout = TimeSpan.FromSeconds(15),
         };
 
         /// <summary>Büyük gövde için ayrı hat — yedek yükleme 15 sn'ye sığmaz.</summary>
         private static readonly HttpClient BigHttp = new HttpClient {
-            BaseAddress = new System.Uri(BaseUrl),
-            Timeout = System.TimeSpan.FromMinutes(5),
+            BaseAddress = new Uri(BaseUrl),
+            Timeout = TimeSpan.FromMinutes(5),
         };
 
         public static string AppVersion {
@@ -41,7 +41,7 @@ namespace Talrivo.Desktop.License {
             ActivateRequest request = new ActivateRequest {
                 Code = code,
                 Fingerprint = DeviceFingerprint.Value,
-                DeviceName = System.Environment.MachineName,
+                DeviceName = Environment.MachineName,
                 Platform = "windows",
                 AppVersion = AppVersion,
             };
@@ -66,7 +66,7 @@ namespace Talrivo.Desktop.License {
 
                 // The token is optional here; without a license the lookup is still sent, just
                 // anonymously.
-                string? token = License.LicenseManager.Current?.Token;
+                string? token = LicenseManager.Current?.Token;
 
                 if (token != null) {
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -107,9 +107,9 @@ namespace Talrivo.Desktop.License {
         }
 
         /// <summary>Yedeği buluta gönderir.</summary>
-        public static async Task<(bool, string)> UploadBackupAsync(byte[] file, string sha256, string kind = "manual", string? meta = null) {
+        public static async Task<(bool Ok, string Message)> UploadBackupAsync(byte[] file, string sha256, string kind = "manual", string? meta = null) {
             // Upload needs an activated license; this returns early without touching the network.
-            string? token = License.LicenseManager.Current?.Token;
+            string? token = LicenseManager.Current?.Token;
 
             if (token == null) {
                 return (false, "Lisans bulunamadı.");
@@ -121,7 +121,7 @@ namespace Talrivo.Desktop.License {
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
                 // The file name carries the local time stamp, e.g. talrivo-20240131-142500.kbak;
                 // the server receives the checksum separately in the "sha256" field.
-                form.Add(content, "file", $"talrivo-{System.DateTime.Now:yyyyMMdd-HHmmss}.kbak");
+                form.Add(content, "file", $"talrivo-{DateTime.Now:yyyyMMdd-HHmmss}.kbak");
                 form.Add(new StringContent(sha256), "sha256");
                 form.Add(new StringContent(AppVersion), "appVersion");
                 form.Add(new StringContent(kind), "kind");
@@ -167,15 +167,13 @@ namespace Talrivo.Desktop.License {
 
         /// <summary>Market profilinin tema rengini sunucuda günceller.</summary>
         public static async Task<bool> UpdateThemeAsync(string themeHex) {
-            string? token = License.LicenseManager.Current?.Token;
+            string? token = LicenseManager.Current?.Token;
             if (token == null) {
                 return false;
             }
 
             try {
-                // HttpMethod has no built-in PATCH on .NET Framework 4.8, so the method is built
-                // from its name.
-                using var request = new HttpRequestMessage(new HttpMethod("PATCH"), "market-profile");
+                using var request = new HttpRequestMessage(HttpMethod.Patch, "market-profile");
                 request.Content = new StringContent(Json.Write(new ThemeRequest { ThemeHex = themeHex }), Encoding.UTF8, "application/json");
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -191,7 +189,7 @@ namespace Talrivo.Desktop.License {
         /// <summary>Bulutta duran yedekler: (id, boyut bayt, unix saniye, cihaz adı).</summary>
         public static async Task<List<(long Id, long Size, long CreatedAt, string DeviceName)>> ListBackupsAsync() {
             var list = new List<(long, long, long, string)>();
-            string? token = License.LicenseManager.Current?.Token;
+            string? token = LicenseManager.Current?.Token;
             if (token == null) {
                 return list;
             }
@@ -231,7 +229,7 @@ namespace Talrivo.Desktop.License {
 
         /// <summary>Yedeği indirir; başarısızsa null döner.</summary>
         public static async Task<byte[]?> DownloadBackupAsync(long id) {
-            string? token = License.LicenseManager.Current?.Token;
+            string? token = LicenseManager.Current?.Token;
             if (token == null) { return null; }
 
             try {

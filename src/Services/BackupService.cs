@@ -49,12 +49,12 @@ public static class BackupService
     public static void SaveToFile(string path, string password) => File.WriteAllBytes(path, CreateEncrypted(password));
 
     /// <summary>Uploads an encrypted image plus its non-secret summary.</summary>
-    public static async Task<(bool Ok, string? Error)> UploadAsync(string password, string kind = "manual")
+    public static async Task<(bool Ok, string Message)> UploadAsync(string password, string kind = "manual")
     {
         var data = await Task.Run(() => CreateEncrypted(password));
         var meta = await Task.Run(CollectMetaJson);
         var result = await TalrivoApi.UploadBackupAsync(data, Sha256Hex(data), kind, meta);
-        if (result.Item1)
+        if (result.Ok)
         {
             // Set only after a successful upload, so a failure is retried when next due.
             AppSettings.Current.LastCloudBackupAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -66,7 +66,7 @@ public static class BackupService
 
     /// <summary>Uploads when a backup was requested, or when auto-backup is on and the last
     /// successful upload is over 20 hours old. Null when no passphrase is stored or nothing is due.</summary>
-    public static async Task<(bool Ok, string? Error)?> MaybeUploadAsync()
+    public static async Task<(bool Ok, string Message)?> MaybeUploadAsync()
     {
         var password = BackupSecrets.Load();
         if (password == null) return null;
@@ -101,7 +101,7 @@ public static class BackupService
             ["sales"] = Scalar("SELECT COUNT(*) FROM sales WHERE canceled = 0"),
             ["customers"] = Scalar("SELECT COUNT(*) FROM customers"),
             ["salesToday"] = Scalar($"SELECT COUNT(*) FROM sales WHERE canceled = 0 AND createdAt >= {startOfDay}"),
-            ["schema"] = 6,
+            ["schema"] = Db.SchemaVersion,
             ["dbBytes"] = File.Exists(Db.FilePath) ? new FileInfo(Db.FilePath).Length : 0
         };
         // lastSaleAt is in seconds, while createdAt is in milliseconds.

@@ -44,7 +44,7 @@ public static class CatalogService
         // The first seven digits, prefix plus item code, must themselves be a product code.
         if (ProductRepository.Find(code.Substring(0, 7)) is not { } weighed)
             return null;
-        // The five digits after the item code are grams; "20123450012503" style codes with 01250
+        // The five digits after the item code are grams; "2012345012503" style codes with 01250
         // give 1.250 kg. The last digit is not read.
         var milli = int.Parse(code.Substring(7, 5));
         // A zero weight gives no match.

@@ -7,7 +7,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Talrivo.Desktop.Data;
 using Microsoft.Win32;
-using MediaCursors = System.Windows.Input.Cursors;
 
 namespace Talrivo.Desktop.Ui;
 
@@ -47,7 +46,7 @@ public static class PictureUi
         {
             Width = 24, Height = 24, CornerRadius = new CornerRadius(12),
             Background = Brushes.White, BorderThickness = new Thickness(1.5),
-            Cursor = MediaCursors.Hand, ToolTip = tooltip,
+            Cursor = Cursors.Hand, ToolTip = tooltip,
             Child = CameraIcon(13, "BrandBrush"),
             Effect = new System.Windows.Media.Effects.DropShadowEffect
             { BlurRadius = 6, ShadowDepth = 1, Opacity = 0.25 }
@@ -113,13 +112,13 @@ public static class PictureUi
             // just the drawn stroke and content.
             _view = new Grid
             {
-                Width = size, Height = size, Cursor = MediaCursors.Hand, ToolTip = "Resim seç",
+                Width = size, Height = size, Cursor = Cursors.Hand, ToolTip = "Resim seç",
                 Background = Brushes.Transparent
             };
             var border = new Rectangle
             {
                 RadiusX = 10, RadiusY = 10, StrokeThickness = 1.5,
-                StrokeDashArray = new System.Windows.Media.DoubleCollection { 4, 3 }
+                StrokeDashArray = new DoubleCollection { 4, 3 }
             };
             border.SetResourceReference(Shape.StrokeProperty, "BrandBrush");
             border.SetResourceReference(Shape.FillProperty, "BrandHoverBrush");

@@ -45,11 +45,11 @@ public static class Theme
             : null;
     }
 
-    public static System.Windows.Media.Color ToColor(string hex)
+    public static Color ToColor(string hex)
     {
         // An invalid value falls back to the default green instead of making the converter throw.
         var normalized = Normalize(hex) ?? DefaultHex;
-        return (System.Windows.Media.Color)ColorConverter.ConvertFromString(normalized);
+        return (Color)ColorConverter.ConvertFromString(normalized);
     }
 
     public static void Apply() => Apply(EffectiveHex);
@@ -66,7 +66,7 @@ public static class Theme
         // Capped at 0.62 so light accents still give a visible gradient start.
         var bright = WithLightness(primary, Math.Min(0.62, lightness + 0.11));
 
-        var res = System.Windows.Application.Current.Resources;
+        var res = Application.Current.Resources;
         // The Color entries are assigned along with the brushes so both forms stay in step.
         res["BrandGreen"] = primary;
         res["BrandGreenDark"] = dark;
@@ -79,21 +79,21 @@ public static class Theme
         res["BrandSelectBrush"] = Frozen(WithLightness(primary, 0.91, maxSaturation: 0.55));
 
         var gradient = new LinearGradientBrush(bright, dark,
-            new System.Windows.Point(0, 0), new System.Windows.Point(1, 1));
+            new Point(0, 0), new Point(1, 1));
         // Frozen brushes are immutable, which makes replacing the dictionary entry the only way to
         // change them and lets dynamic references pick the change up.
         gradient.Freeze();
         res["BrandGradient"] = gradient;
     }
 
-    private static SolidColorBrush Frozen(System.Windows.Media.Color color)
+    private static SolidColorBrush Frozen(Color color)
     {
         var brush = new SolidColorBrush(color);
         brush.Freeze();
         return brush;
     }
 
-    private static System.Windows.Media.Color WithLightness(System.Windows.Media.Color c, double lightness, double maxSaturation = 1.0)
+    private static Color WithLightness(Color c, double lightness, double maxSaturation = 1.0)
     {
         ToHsl(c, out var h, out var s, out _);
         // Lightness is clamped to 0..1 so callers can pass raw arithmetic such as lightness *
@@ -101,7 +101,7 @@ public static class Theme
         return FromHsl(h, Math.Min(s, maxSaturation), Math.Max(0, Math.Min(1, lightness)));
     }
 
-    private static void ToHsl(System.Windows.Media.Color c, out double h, out double s, out double l)
+    private static void ToHsl(Color c, out double h, out double s, out double l)
     {
         var r = c.R / 255.0;
         var g = c.G / 255.0;
@@ -124,12 +124,12 @@ public static class Theme
         h /= 6;
     }
 
-    private static System.Windows.Media.Color FromHsl(double h, double s, double l)
+    private static Color FromHsl(double h, double s, double l)
     {
         if (s < 1e-9)
         {
             var v = (byte)Math.Round(l * 255);
-            return System.Windows.Media.Color.FromRgb(v, v, v);
+            return Color.FromRgb(v, v, v);
         }
 
         var q = l < 0.5 ? l * (1 + s) : l + s - l * s;
@@ -145,6 +145,6 @@ public static class Theme
                 : p) * 255);
         }
 
-        return System.Windows.Media.Color.FromRgb(Channel(h + 1.0 / 3), Channel(h), Channel(h - 1.0 / 3));
+        return Color.FromRgb(Channel(h + 1.0 / 3), Channel(h), Channel(h - 1.0 / 3));
     }
 }

@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Talrivo.Desktop.Data;
 using Talrivo.Desktop.Ui;
-using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
+using Newtonsoft.Json.Linq;
 
 namespace Talrivo.Desktop.Hub
 {
@@ -25,11 +28,11 @@ namespace Talrivo.Desktop.Hub
         private static readonly object Gate = new object();
         private static readonly List<HubSession> SessionList = new List<HubSession>();
         private static readonly List<string> LogLines = new List<string>();
-        private static System.Net.Sockets.TcpListener _tcp;
-        private static InTheHand.Net.Sockets.BluetoothListener _bluetooth;
+        private static TcpListener _tcp;
+        private static BluetoothListener _bluetooth;
         private static bool _running;
 
-        private static System.Threading.Timer _catalogPush;
+        private static Timer _catalogPush;
 
         public static event Action Changed;
         public static event Action<LabelBatchRequest> LabelBatchReceived;
@@ -69,7 +72,7 @@ namespace Talrivo.Desktop.Hub
 
             try
             {
-                _tcp = new System.Net.Sockets.TcpListener(IPAddress.Any, Port);
+                _tcp = new TcpListener(IPAddress.Any, Port);
                 _tcp.Start();
                 // Not awaited: the loop runs on its own and ends when the listener stops or
                 // _running turns false.
@@ -85,7 +88,7 @@ namespace Talrivo.Desktop.Hub
             }
 
             if (AppSettings.Current.HubBluetooth)
-                new System.Threading.Thread(BluetoothLoop) { IsBackground = true, Name = "Talrivo Bluetooth" }.Start();
+                new Thread(BluetoothLoop) { IsBackground = true, Name = "Talrivo Bluetooth" }.Start();
 
             Changed?.Invoke();
         }
@@ -146,16 +149,16 @@ namespace Talrivo.Desktop.Hub
         /// adaptörleri ile 169.254 adresleri atılır.</summary>
         public static IEnumerable<string> LocalAddresses()
         {
-            return System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+            return NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n =>
-                    n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up
+                    n.OperationalStatus == OperationalStatus.Up
                     && n.NetworkInterfaceType !=
-                       System.Net.NetworkInformation.NetworkInterfaceType.Loopback
+                       NetworkInterfaceType.Loopback
                     && n.NetworkInterfaceType !=
-                       System.Net.NetworkInformation.NetworkInterfaceType.Tunnel)
+                       NetworkInterfaceType.Tunnel)
                 // Wi-Fi adaptörleri başa alınır.
                 .OrderBy(n => n.NetworkInterfaceType
-                          == System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211 ? 0 : 1)
+                          == NetworkInterfaceType.Wireless80211 ? 0 : 1)
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses
                     .Select(a => a.Address)
                     .Where(a => a.AddressFamily == AddressFamily.InterNetwork
@@ -165,14 +168,14 @@ namespace Talrivo.Desktop.Hub
         }
 
         /// <summary>Mağaza ve abonelik bilgisi.</summary>
-        public static Newtonsoft.Json.Linq.JObject MarketJson()
+        public static JObject MarketJson()
         {
             var m = License.LicenseManager.Current?.Market;
             var p = License.LicenseManager.Payload;
             // Market data from the licence manager takes precedence over values in the signed
             // payload.
             long? subEnd = m?.SubscriptionEndsAt ?? p?.SubscriptionEnd;
-            return new Newtonsoft.Json.Linq.JObject
+            return new JObject
             {
                 ["name"] = m?.Name ?? p?.MarketName ?? "Talrivo",
                 ["logoUrl"] = m?.LogoUrl,
@@ -187,7 +190,7 @@ namespace Talrivo.Desktop.Hub
 
         public static bool SubscriptionActive() => License.LicenseManager.CanOperate;
 
-        /// <summary>Açık bağlantılara piyasa bilgisini gönderir.</summary>
+        /// <summary>Açık bağlantılara market bilgisini gönderir.</summary>
         public static void BroadcastMarketInfo()
         {
             var json = MarketJson();
@@ -203,18 +206,18 @@ namespace Talrivo.Desktop.Hub
             {
                 // One timer is created lazily and reused; each change pushes its due time back.
                 if (_catalogPush == null)
-                    _catalogPush = new System.Threading.Timer(
+                    _catalogPush = new Timer(
                         _ => PushCatalogChanged(), null,
-                        System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                        Timeout.Infinite, Timeout.Infinite);
                 // One-shot: every new change restarts the 1.5 s wait, so a steady stream of
                 // changes delays the notice until it pauses.
-                _catalogPush.Change(1500, System.Threading.Timeout.Infinite);
+                _catalogPush.Change(1500, Timeout.Infinite);
             }
         }
 
         private static void PushCatalogChanged()
         {
-            var hint = new Newtonsoft.Json.Linq.JObject
+            var hint = new JObject
             {
                 ["until"] = Db.Now()
             };
@@ -268,16 +271,16 @@ namespace Talrivo.Desktop.Hub
             if (dispatcher == null || dispatcher.CheckAccess())
                 action();
             else
-                dispatcher.BeginInvoke((Delegate)action);
+                dispatcher.BeginInvoke(action);
         }
 
-        private static async System.Threading.Tasks.Task AcceptTcpLoop(System.Net.Sockets.TcpListener listener)
+        private static async Task AcceptTcpLoop(TcpListener listener)
         {
             while (_running)
             {
-                System.Net.Sockets.TcpClient client;
+                TcpClient client;
                 try { client = await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
-                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is System.InvalidOperationException)
+                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
                 {
                     // Any of these means the listener was stopped, so the loop ends quietly.
                     break;
@@ -332,7 +335,7 @@ namespace Talrivo.Desktop.Hub
             // Added before the session starts so that Stop can dispose it even during the
             // handshake.
             lock (Gate) { SessionList.Add(session); }
-            System.Threading.Tasks.Task.Run(async () =>
+            Task.Run(async () =>
             {
                 await session.RunAsync().ConfigureAwait(false);
                 lock (Gate) { SessionList.Remove(session); }

@@ -116,7 +116,7 @@ namespace Talrivo.Desktop.Hub
                                            || ex is InvalidOperationException) { }
                 finally { Dispose(); }
             }
-            finally { watchdog?.Dispose(); }
+            finally { watchdog.Dispose(); }
         }
 
         public void Dispose()
@@ -192,12 +192,11 @@ namespace Talrivo.Desktop.Hub
             string token = body.Value<string>("token");
             string pin = body.Value<string>("pin");
 
-            PairedPhone paired = null;
             // A token takes precedence: the PIN is only tried, and consumed, when no token is
             // sent. An unknown token is rejected outright and does not fall back to the PIN.
             if (!string.IsNullOrEmpty(token))
             {
-                paired = PairedPhoneRepository.FindByToken(token);
+                var paired = PairedPhoneRepository.FindByToken(token);
                 if (paired == null)
                 {
                     Error(id, "unauthorized", "Bu telefonun eşleşmesi kaldırılmış. QR kodu yeniden okutun.");
@@ -206,7 +205,7 @@ namespace Talrivo.Desktop.Hub
                 }
                 PairedPhoneRepository.Touch(paired.Id, DeviceName);
             }
-            else if (!string.IsNullOrEmpty(pin) && Hub.HubServer.TryConsumePin(pin))
+            else if (!string.IsNullOrEmpty(pin) && HubServer.TryConsumePin(pin))
             {
                 // A fresh token is issued on PIN pairing and returned in "welcome", so the phone
                 // can reconnect later without a PIN.
@@ -237,7 +236,7 @@ namespace Talrivo.Desktop.Hub
         private void CatalogQuery(string id, JObject body)
         {
             string barcode = (body.Value<string>("barcode") ?? "").Trim();
-            var match = Services.CatalogService.Resolve(barcode);
+            var match = CatalogService.Resolve(barcode);
             var result = new JObject { ["ref"] = id, ["barcode"] = barcode, ["found"] = match != null };
             if (match != null)
             {
@@ -327,15 +326,15 @@ namespace Talrivo.Desktop.Hub
             // Any unrecognised or missing payment type is recorded as cash.
             string payment = body.Value<string>("paymentType") switch
             {
-                "KART" => "KART",
-                "PARCALI" => "PARCALI",
-                "VERESIYE" => "VERESIYE",
-                _ => "NAKIT",
+                PaymentTypes.Card => PaymentTypes.Card,
+                PaymentTypes.Split => PaymentTypes.Split,
+                PaymentTypes.Credit => PaymentTypes.Credit,
+                _ => PaymentTypes.Cash,
             };
 
             // Veresiyede müşteri zorunlu; boş müşteriyle veresiye açılmaz.
-            Customer credit = payment == "VERESIYE" ? CreditCustomer(body) : null;
-            if (payment == "VERESIYE" && credit == null)
+            Customer credit = payment == PaymentTypes.Credit ? CreditCustomer(body) : null;
+            if (payment == PaymentTypes.Credit && credit == null)
             {
                 Error(id, "bad_request", "Veresiye satış için müşteri adı gerekli");
                 return;
@@ -399,7 +398,7 @@ namespace Talrivo.Desktop.Hub
             // Etiket verisi PC'den; telefon stale veri göndermiş olsa bile güncel eşleri kullan.
             foreach (var item in items.Where(i => i.Barcode.Length > 0))
             {
-                var fresh = Data.ProductRepository.Find(item.Barcode);
+                var fresh = ProductRepository.Find(item.Barcode);
                 // Barcodes that are not in the PC catalog keep the values the phone sent.
                 if (fresh == null) continue;
                 item.Name = fresh.Name;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using Talrivo.Desktop.License;
-using Talrivo.Desktop.Ui;
 
 namespace Talrivo.Desktop;
 

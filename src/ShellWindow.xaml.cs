@@ -119,11 +119,11 @@ public partial class ShellWindow : Window
     void ApplyLicense()
     {
         MarketProfile? market = LicenseManager.Current?.Market;
-        LicensePayload? pay = LicenseManager.Payload;
-        MarketNameText.Text = market?.Name ?? pay?.MarketName ?? "";
-        long? subEnd = market?.SubscriptionEndsAt ?? pay?.SubscriptionEnd;
+        LicensePayload? payload = LicenseManager.Payload;
+        MarketNameText.Text = market?.Name ?? payload?.MarketName ?? "";
+        long? subEnd = market?.SubscriptionEndsAt ?? payload?.SubscriptionEnd;
         bool locked = !LicenseManager.CanOperate;
-        ShowSubscription(PlanName(market?.Plan ?? pay?.Plan), subEnd is > 0 ? subEnd : null, locked);
+        ShowSubscription(PlanName(market?.Plan ?? payload?.Plan), subEnd is > 0 ? subEnd : null, locked);
         Theme.Apply();
         LockBanner.Visibility = locked ? Visibility.Visible : Visibility.Collapsed;
         Title = string.IsNullOrEmpty(MarketNameText.Text) ? "Talrivo" : "Talrivo — " + MarketNameText.Text;
@@ -412,7 +412,7 @@ public partial class ShellWindow : Window
             AppSettings.Current.ThemeHex = hex;
             AppSettings.Current.Save();
             Theme.Apply();
-            Talrivo.Desktop.Hub.HubServer.BroadcastMarketInfo();   // bağlı telefon da bu rengi alsın
+            Hub.HubServer.BroadcastMarketInfo();   // bağlı telefon da bu rengi alsın
             custom.Text = Theme.EffectiveHex;
             Refresh();
             status.Text = message;
@@ -452,7 +452,7 @@ public partial class ShellWindow : Window
         };
         customs.Children.Add(apply);
         var def = new Button { Content = "Varsayılana dön", Style = (Style)FindResource("GhostButton"), Margin = new Thickness(8, 0, 0, 0), Height = 34 };
-        def.Click += (_, _) => Apply("#159A4B", "Talrivo yeşili kullanılıyor.");
+        def.Click += (_, _) => Apply(Theme.DefaultHex, "Talrivo yeşili kullanılıyor.");
         customs.Children.Add(def);
         inner.Children.Add(customs);
         inner.Children.Add(status);
@@ -566,7 +566,7 @@ public partial class ShellWindow : Window
             var list = await TalrivoApi.ListBackupsAsync();
             if (list.Count == 0) { status.Text = "Bulutta yedek bulunamadı."; return; }
             var choice = Views.Dialogs.Choose(this, "Geri yüklenecek yedek",
-                list.Select(b => $"{Ui.Fmt.Local(b.CreatedAt * 1000):dd.MM.yyyy HH:mm}  ·  {b.Size / 1024} KB  ·  {b.DeviceName}").ToList());
+                list.Select(b => $"{Fmt.Local(b.CreatedAt * 1000):dd.MM.yyyy HH:mm}  ·  {b.Size / 1024} KB  ·  {b.DeviceName}").ToList());
             if (choice < 0) return;
             var data = await TalrivoApi.DownloadBackupAsync(list[choice].Id);
             if (data == null) { status.Text = "Yedek indirilemedi."; return; }
@@ -685,9 +685,9 @@ public partial class ShellWindow : Window
             Title = title;
             Subtitle = subtitle;
             Shortcut = shortcut;
-            Icon = icon.StartsWith("path:", System.StringComparison.Ordinal)
-                ? new DrawingImage(new GeometryDrawing(Brushes.White, null, System.Windows.Media.Geometry.Parse(icon.Substring(5))))
-                : new BitmapImage(new System.Uri($"pack://application:,,,/Assets/Icons/{icon}.png"));
+            Icon = icon.StartsWith("path:", StringComparison.Ordinal)
+                ? new DrawingImage(new GeometryDrawing(Brushes.White, null, Geometry.Parse(icon.Substring(5))))
+                : new BitmapImage(new Uri($"pack://application:,,,/Assets/Icons/{icon}.png"));
         }
 
         public string Key { get; }

@@ -59,16 +59,16 @@ namespace Talrivo.Desktop.Printing
         /// </summary>
         private static int Run(byte[] data, int columns, Encoding encoding, Graphics g, (Font Regular, Font Bold)? fonts)
         {
-            var os = default(RenderState);
-            os.encoding = encoding;
-            os.columns = columns;
-            os.g = g;
-            os.fonts = fonts;
-            os.width = os.columns * Cell;
-            os.y = Margin;
-            os.align = 0;
-            os.emphasized = os.wide = os.tall = false;
-            os.line = new List<byte>();
+            var state = default(RenderState);
+            state.encoding = encoding;
+            state.columns = columns;
+            state.g = g;
+            state.fonts = fonts;
+            state.width = state.columns * Cell;
+            state.y = Margin;
+            state.align = 0;
+            state.emphasized = state.wide = state.tall = false;
+            state.line = new List<byte>();
 
             for (int i = 0; i < data.Length; i++)
             {
@@ -81,18 +81,18 @@ namespace Talrivo.Desktop.Printing
                     switch (data[i + 1])
                     {
                         case 0x40: // initialize
-                            os.align = 0; os.emphasized = os.wide = os.tall = false; i += 1; break;
+                            state.align = 0; state.emphasized = state.wide = state.tall = false; i += 1; break;
                         case 0x61: // align
                             // Alignment accepts both 0..2 and ASCII '0'..'2', so 49 and 1 both
                             // mean centre.
-                            os.align = argument >= 48 ? argument - 48 : argument; i += 2; break;
+                            state.align = argument >= 48 ? argument - 48 : argument; i += 2; break;
                         case 0x45: // emphasis
-                            os.emphasized = (argument & 0x01) == 1; i += 2; break;
+                            state.emphasized = (argument & 0x01) == 1; i += 2; break;
                         case 0x64: // feed n lines
                             // Example: ESC d 3 advances 3 * 30 = 90 dots.
-                            os.y += argument * LineDots; i += 2; break;
+                            state.y += argument * LineDots; i += 2; break;
                         case 0x4A: // feed n dots
-                            os.y += argument; i += 2; break;
+                            state.y += argument; i += 2; break;
                         case 0x70: // pulse (drawer)
                             // Skips ESC p plus its three parameter bytes.
                             i += 4; break;
@@ -118,8 +118,8 @@ namespace Talrivo.Desktop.Printing
                         case 0x21: // size
                             // The high nibble sets width and the low nibble sets height. Any
                             // nonzero factor is shown as double, never larger.
-                            os.wide = (data[i + 2] & 0x70) != 0;
-                            os.tall = (data[i + 2] & 0x07) != 0;
+                            state.wide = (data[i + 2] & 0x70) != 0;
+                            state.tall = (data[i + 2] & 0x07) != 0;
                             i += 2; break;
                         case 0x76: // raster image
                             {
@@ -129,8 +129,8 @@ namespace Talrivo.Desktop.Printing
                                 int rows = data[i + 6] | (data[i + 7] << 8);
                                 int bitmapOffset = i + 8;
                                 if (g != null)
-                                    DrawRaster(g, data, bitmapOffset, bytesPerRow, rows, Margin, os.y);
-                                os.y += rows;
+                                    DrawRaster(g, data, bitmapOffset, bytesPerRow, rows, Margin, state.y);
+                                state.y += rows;
                                 // Index lands on the last image byte so the loop's increment
                                 // resumes right after the image. Example: 48 bytes per row * 100
                                 // rows means i jumps 4800 bytes past the header.
@@ -141,10 +141,10 @@ namespace Talrivo.Desktop.Printing
                             if (g != null)
                             {
                                 using (var pen = new Pen(Color.FromArgb(150, 150, 150), 1f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash })
-                                    g.DrawLine(pen, 0, os.y + 10, os.width + 2 * Margin, os.y + 10);
+                                    g.DrawLine(pen, 0, state.y + 10, state.width + 2 * Margin, state.y + 10);
                             }
 
-                            os.y += 20;
+                            state.y += 20;
                             // Cut modes of 65 and above carry an extra feed byte that must also be
                             // skipped.
                             i += data[i + 2] >= 65 ? 3 : 2;
@@ -158,18 +158,18 @@ namespace Talrivo.Desktop.Printing
 
                 if (b == 0x0A)
                 {
-                    Flush(ref os); continue;
+                    Flush(ref state); continue;
                 }
 
                 // Control bytes other than those handled are dropped from the text.
                 if (b >= 0x20)
-                    os.line.Add(b);
+                    state.line.Add(b);
             }
 
-            if (os.line.Count > 0)
-                Flush(ref os);
+            if (state.line.Count > 0)
+                Flush(ref state);
 
-            return os.y;
+            return state.y;
         }
 
         /// <summary>
@@ -185,9 +185,9 @@ namespace Talrivo.Desktop.Printing
                 {
                     for (int b = 0; b < bytesPerRow; b++)
                     {
-                        byte by = data[offset + row * bytesPerRow + b];
+                        byte bits = data[offset + row * bytesPerRow + b];
                         for (int bit = 0; bit < 8; bit++)
-                            image.SetPixel(b * 8 + bit, row, (by & (0x80 >> bit)) != 0 ? Color.Black : Color.White);
+                            image.SetPixel(b * 8 + bit, row, (bits & (0x80 >> bit)) != 0 ? Color.Black : Color.White);
                     }
                 }
 
@@ -203,43 +203,43 @@ namespace Talrivo.Desktop.Printing
             }
         }
 
-            private static void Flush(ref RenderState os)
+        private static void Flush(ref RenderState state)
         {
-            string text = os.encoding.GetString(os.line.ToArray());
-            os.line.Clear();
-            int hs = os.wide ? 2 : 1;
-            int vs = os.tall ? 2 : 1;
+            string text = state.encoding.GetString(state.line.ToArray());
+            state.line.Clear();
+            int scaleX = state.wide ? 2 : 1;
+            int scaleY = state.tall ? 2 : 1;
             // Double width halves the characters per line. Example: 48 columns gives 24 wide
             // characters, with longer text wrapped into further chunks.
-            int perLine = os.columns / hs;
+            int perLine = state.columns / scaleX;
             // The start == 0 test makes an empty line still advance y, which is how blank line
             // feeds take space.
             for (int start = 0; start < text.Length || start == 0; start += perLine)
             {
                 string chunk = text.Length == 0 ? "" : text.Substring(start, Math.Min(perLine, text.Length - start));
-                if (os.g != null && os.fonts.HasValue)
+                if (state.g != null && state.fonts.HasValue)
                 {
-                    var font = os.fonts.Value;
-                    int textWidth = chunk.Length * Cell * hs;
+                    var font = state.fonts.Value;
+                    int textWidth = chunk.Length * Cell * scaleX;
                     // Align 1 centres, align 2 right-aligns, and any other value left-aligns.
-                    int x = Margin + (os.align == 1 ? (os.width - textWidth) / 2 : os.align == 2 ? os.width - textWidth : 0);
+                    int x = Margin + (state.align == 1 ? (state.width - textWidth) / 2 : state.align == 2 ? state.width - textWidth : 0);
 
                     // Monospaced output: placing each char on its own cell yields predictable columns.
                     for (int i = 0; i < chunk.Length; i++)
                     {
                         if (chunk[i] == ' ') continue;
-                        var state = os.g.Save();
-                        // Each character is drawn at its own origin scaled by hs and vs, so
-                        // double-size glyphs keep a fixed pitch of Cell * hs.
-                        os.g.TranslateTransform(x + i * Cell * hs, os.y);
-                        os.g.ScaleTransform(hs, vs);
-                        os.g.DrawString(chunk[i].ToString(), os.emphasized ? font.Bold : font.Regular, Brushes.Black, -1f, 0f, StringFormat.GenericTypographic);
-                        os.g.Restore(state);
+                        var saved = state.g.Save();
+                        // Each character is drawn at its own origin scaled by scaleX and scaleY, so
+                        // double-size glyphs keep a fixed pitch of Cell * scaleX.
+                        state.g.TranslateTransform(x + i * Cell * scaleX, state.y);
+                        state.g.ScaleTransform(scaleX, scaleY);
+                        state.g.DrawString(chunk[i].ToString(), state.emphasized ? font.Bold : font.Regular, Brushes.Black, -1f, 0f, StringFormat.GenericTypographic);
+                        state.g.Restore(saved);
                     }
                 }
 
                 // Tall lines advance 54 dots instead of the normal 30.
-                os.y += os.tall ? 54 : LineDots;
+                state.y += state.tall ? 54 : LineDots;
                 if (start + perLine >= text.Length) break;
             }
         }

@@ -103,14 +103,14 @@ namespace Talrivo.Desktop.Printing
 
             Box rest = stack.Rest();
             double barW = Math.Min(b.W * 0.92, 50);
-            double idx = Math.Min(2.6, rest.H * 0.28);
+            double digitsH = Math.Min(2.6, rest.H * 0.28);
             // The barcode is at least 2.5 mm high even if that leaves no room for its digits. The
             // digits are added only when 1.5 mm or more remains.
-            double barH = Math.Max(2.5, rest.H - idx);
-            double code = b.X + (b.W - barW) / 2;
-            fields.Add(Barcode(code, rest.Y, barW, barH));
+            double barH = Math.Max(2.5, rest.H - digitsH);
+            double barX = b.X + (b.W - barW) / 2;
+            fields.Add(Barcode(barX, rest.Y, barW, barH));
             if (rest.H - barH >= 1.5)
-                fields.Add(Text("barcodeText", new Box(code, rest.Y + barH, barW, rest.H - barH), 6.5, "center"));
+                fields.Add(Text(FieldKinds.BarcodeText, new Box(barX, rest.Y + barH, barW, rest.H - barH), 6.5, "center"));
 
             return fields;
         }
@@ -143,9 +143,9 @@ namespace Talrivo.Desktop.Printing
             if (side)
             {
                 double barW = Math.Min(rest.W * 0.6, 48);
-                double idx = Clamp(rest.H * 0.2, 2.4, 3.4);
-                fields.Add(Barcode(rest.X, rest.Y, barW, rest.H - idx));
-                fields.Add(Text("barcodeText", new Box(rest.X, rest.Y + rest.H - idx, barW, idx), 8, "center"));
+                double digitsH = Clamp(rest.H * 0.2, 2.4, 3.4);
+                fields.Add(Barcode(rest.X, rest.Y, barW, rest.H - digitsH));
+                fields.Add(Text(FieldKinds.BarcodeText, new Box(rest.X, rest.Y + rest.H - digitsH, barW, digitsH), 8, "center"));
                 // A 1 mm gap separates the barcode from the side column.
                 fields.AddRange(SideColumn(new Box(rest.X + barW + 1, rest.Y, rest.W - barW - 1, rest.H), "right"));
             }
@@ -157,9 +157,9 @@ namespace Talrivo.Desktop.Printing
                 var below = new Box(rest.X, top, rest.W, rest.Y + rest.H - top);
                 double barW = Math.Min(below.W * 0.94, 46);
                 double barX = below.X + (below.W - barW) / 2;
-                double idx = Clamp(below.H * 0.3, 2, 3);
-                fields.Add(Barcode(barX, below.Y, barW, below.H - idx));
-                fields.Add(Text("barcodeText", new Box(barX, below.Y + below.H - idx, barW, idx), 7, "center"));
+                double digitsH = Clamp(below.H * 0.3, 2, 3);
+                fields.Add(Barcode(barX, below.Y, barW, below.H - digitsH));
+                fields.Add(Text(FieldKinds.BarcodeText, new Box(barX, below.Y + below.H - digitsH, barW, digitsH), 7, "center"));
             }
 
             return fields;
@@ -179,12 +179,12 @@ namespace Talrivo.Desktop.Printing
 
             Box rest = stack.Rest();
             double mainW = rest.W * 0.62;
-            double idx = Clamp(rest.H * 0.14, 2.5, 5);
+            double digitsH = Clamp(rest.H * 0.14, 2.5, 5);
             // The barcode height is capped at 0.6 of its width and sits on the digits, pushing any
             // slack space above it.
-            double barH = Math.Min(rest.H - idx, mainW * 0.6);
-            fields.Add(Barcode(rest.X, rest.Y + rest.H - idx - barH, mainW, barH));
-            fields.Add(Text("barcodeText", new Box(rest.X, rest.Y + rest.H - idx, mainW, idx), 10, "center"));
+            double barH = Math.Min(rest.H - digitsH, mainW * 0.6);
+            fields.Add(Barcode(rest.X, rest.Y + rest.H - digitsH - barH, mainW, barH));
+            fields.Add(Text(FieldKinds.BarcodeText, new Box(rest.X, rest.Y + rest.H - digitsH, mainW, digitsH), 10, "center"));
 
             fields.AddRange(SideColumn(new Box(rest.X + mainW + 1.5, rest.Y, rest.W - mainW - 1.5, rest.H), "center"));
             return fields;
@@ -229,7 +229,7 @@ namespace Talrivo.Desktop.Printing
 
             double rowY = b.Y + b.H - priceH;
             fields.Add(Slogan(new Box(b.X, rowY, b.W * 0.58, priceH), "left"));
-            fields.Add(Text("date", new Box(b.X + b.W * 0.58, rowY, b.W * 0.42, priceH), 14, "right"));
+            fields.Add(Text(FieldKinds.Date, new Box(b.X + b.W * 0.58, rowY, b.W * 0.42, priceH), 14, "right"));
 
             return fields;
         }
@@ -256,17 +256,17 @@ namespace Talrivo.Desktop.Printing
 
         private static IEnumerable<LabelField> Foot(Box f, bool date)
         {
-            double bw = Math.Min(f.W * 0.42, f.H * 4.6);
-            yield return Badge(new Box(f.X, f.Y, bw, f.H));
-            double rx = f.X + bw + 0.6, rw = f.W - bw - 0.6;
+            double badgeW = Math.Min(f.W * 0.42, f.H * 4.6);
+            yield return Badge(new Box(f.X, f.Y, badgeW, f.H));
+            double restX = f.X + badgeW + 0.6, restW = f.W - badgeW - 0.6;
             if (!date)
             {
-                yield return Slogan(new Box(rx, f.Y, rw, f.H), "right");
+                yield return Slogan(new Box(restX, f.Y, restW, f.H), "right");
                 yield break;
             }
 
-            yield return Slogan(new Box(rx, f.Y, rw * 0.54, f.H), "center");
-            yield return Text("date", new Box(rx + rw * 0.54, f.Y, rw * 0.46, f.H), 9, "right");
+            yield return Slogan(new Box(restX, f.Y, restW * 0.54, f.H), "center");
+            yield return Text(FieldKinds.Date, new Box(restX + restW * 0.54, f.Y, restW * 0.46, f.H), 9, "right");
         }
 
         /// <summary>
@@ -279,50 +279,50 @@ namespace Talrivo.Desktop.Printing
             double badgeH = c.H * 0.42, noteH = (c.H - badgeH) * 0.55;
             yield return Badge(new Box(c.X, c.Y, c.W, badgeH));
             yield return Slogan(new Box(c.X, c.Y + badgeH, c.W, noteH), align);
-            yield return Text("date", new Box(c.X, c.Y + badgeH + noteH, c.W, c.H - badgeH - noteH), 10, align);
+            yield return Text(FieldKinds.Date, new Box(c.X, c.Y + badgeH + noteH, c.W, c.H - badgeH - noteH), 10, align);
         }
 
         private static LabelField Name(Box b, string align, double max) => Name(b.X, b.Y, b.W, b.H, align, max);
         private static LabelField Name(double x, double y, double w, double h, string align, double max) => new LabelField
         {
-            Kind = "name", X = Round(x), Y = Round(y), W = Round(w), H = Round(h),
+            Kind = FieldKinds.Name, X = Round(x), Y = Round(y), W = Round(w), H = Round(h),
             FontSize = Font(h / MmPerPtLine, max), Bold = true, Align = align,
         };
 
         private static LabelField Price(Box b, string align) => Price(b.X, b.Y, b.W, b.H, align);
         private static LabelField Price(double x, double y, double w, double h, string align) => new LabelField
         {
-            Kind = "price", X = Round(x), Y = Round(y), W = Round(w), H = Round(h),
+            Kind = FieldKinds.Price, X = Round(x), Y = Round(y), W = Round(w), H = Round(h),
             FontSize = Font(Math.Min(h / 0.45, w / 1.85), 120), Bold = true, Align = align,
         };
 
         private static LabelField OldPrice(Box b, string align) => OldPrice(b.X, b.Y, b.W, b.H, align);
         private static LabelField OldPrice(double x, double y, double w, double h, string align) => new LabelField
         {
-            Kind = "oldPrice", X = Round(x), Y = Round(y), W = Round(w), H = Round(h),
+            Kind = FieldKinds.OldPrice, X = Round(x), Y = Round(y), W = Round(w), H = Round(h),
             FontSize = Font(Math.Min(h / 0.4, w / 1.9), 36), Bold = true, Align = align,
         };
 
         private static LabelField Barcode(double x, double y, double w, double h) => new LabelField
         {
-            Kind = "barcode", X = Round(x), Y = Round(y), W = Round(w), H = Round(h),
+            Kind = FieldKinds.Barcode, X = Round(x), Y = Round(y), W = Round(w), H = Round(h),
         };
 
         private static LabelField Banner(Box b) => new LabelField
         {
-            Kind = "market", X = Round(b.X), Y = Round(b.Y), W = Round(b.W), H = Round(b.H),
+            Kind = FieldKinds.Market, X = Round(b.X), Y = Round(b.Y), W = Round(b.W), H = Round(b.H),
             FontSize = Font(b.H / 0.36, 28), Bold = true, Align = "center", Invert = true,
         };
 
         private static LabelField Badge(Box b) => new LabelField
         {
-            Kind = "domestic", X = Round(b.X), Y = Round(b.Y), W = Round(b.W), H = Round(b.H),
+            Kind = FieldKinds.Domestic, X = Round(b.X), Y = Round(b.Y), W = Round(b.W), H = Round(b.H),
             Bold = true, Align = "center",
         };
 
         private static LabelField Slogan(Box b, string align) => new LabelField
         {
-            Kind = "note", X = Round(b.X), Y = Round(b.Y), W = Round(b.W), H = Round(b.H),
+            Kind = FieldKinds.Note, X = Round(b.X), Y = Round(b.Y), W = Round(b.W), H = Round(b.H),
             FontSize = Font(b.H / 0.38, 18), Bold = true, Align = align,
         };
 
@@ -353,21 +353,21 @@ namespace Talrivo.Desktop.Printing
 
         private sealed class Stack
         {
-            private readonly Box area;
+            private readonly Box _area;
             private double _used;
-            public Stack(Box area) => this.area = area;
+            public Stack(Box area) => _area = area;
             /// <summary>
             /// Shares are of the full area height, not of what remains. TakeMm never checks for
             /// overrun, only Rest clamps at zero.
             /// </summary>
-            public Box Take(double share) => TakeMm(area.H * share);
+            public Box Take(double share) => TakeMm(_area.H * share);
             public Box TakeMm(double h)
             {
-                var b = new Box(area.X, area.Y + _used, area.W, h);
+                var b = new Box(_area.X, _area.Y + _used, _area.W, h);
                 _used += h;
                 return b;
             }
-            public Box Rest() => new Box(area.X, area.Y + _used, area.W, Math.Max(0, area.H - _used));
+            public Box Rest() => new Box(_area.X, _area.Y + _used, _area.W, Math.Max(0, _area.H - _used));
         }
     }
 }

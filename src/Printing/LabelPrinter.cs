@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.Linq;
@@ -44,14 +43,14 @@ namespace Talrivo.Desktop.Printing
                     // ZPL is sent as UTF-8 bytes, which matches the ^CI28 header written for every
                     // label.
                     RawPrinter.Send(printer,
-                        System.Text.Encoding.UTF8.GetBytes(Zpl.Build(labels, template, s.LabelDpi, LabelPrinter.Rotation)),
+                        System.Text.Encoding.UTF8.GetBytes(Zpl.Build(labels, template, s.LabelDpi, Rotation)),
                         "Talrivo etiket");
                     break;
                 case "a4":
                     Run(BuildA4(labels, template, printer), preview: false);
                     break;
                 default:
-                    Run(BuildStickers(labels, template, printer, LabelPrinter.Rotation), preview: false);
+                    Run(BuildStickers(labels, template, printer, Rotation), preview: false);
                     break;
             }
             return labels.Count;

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Windows;
 using Talrivo.Desktop.Data;
-using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 
 namespace Talrivo.Desktop.Printing

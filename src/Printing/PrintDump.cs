@@ -231,7 +231,7 @@ namespace Talrivo.Desktop.Printing
 
             var whatsapp = AppSettings.Current.Copy();
             whatsapp.ReceiptMode = "escpos";
-            whatsapp.ReceiptCode = "whatsapp";
+            whatsapp.ReceiptCode = ReceiptCodes.WhatsApp;
             whatsapp.ReceiptShowLogo = true;
             using (var receipt = ReceiptPrinter.Render(sale, whatsapp, false))
             {

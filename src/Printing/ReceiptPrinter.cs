@@ -9,7 +9,6 @@ using System.Text;
 using Talrivo.Desktop.Data;
 using Talrivo.Desktop.Services;
 using Talrivo.Desktop.Ui;
-using ZXing;
 using ZXing.QrCode;
 
 namespace Talrivo.Desktop.Printing
@@ -111,7 +110,7 @@ namespace Talrivo.Desktop.Printing
             {
                 Id = 1234,
                 CreatedAt = Db.Now(),
-                PaymentType = "NAKIT",
+                PaymentType = PaymentTypes.Cash,
                 Items = new List<SaleLine>
                 {
                     new SaleLine { Name = "Ekmek",    UnitPriceKurus = 1000, QuantityMilli = 2000, LineTotalKurus = 2000, VatRate = 1 },
@@ -229,7 +228,7 @@ namespace Talrivo.Desktop.Printing
             long abs = Math.Abs(sale.TotalKurus);
             switch (sale.PaymentType)
             {
-                case "PARCALI":
+                case PaymentTypes.Split:
                     if (isReturn)
                     {
                         // Return amounts are negated for display, on the assumption that the split
@@ -246,7 +245,7 @@ namespace Talrivo.Desktop.Printing
                         if (sale.ChangeKurus > 0) yield return ReceiptLine.Row("PARA ÜSTÜ", Fmt.Tl(sale.ChangeKurus), true, false);
                     }
                     break;
-                case "VERESIYE":
+                case PaymentTypes.Credit:
                     yield return ReceiptLine.Row(isReturn ? "VERESİYEDEN DÜŞÜLDÜ" : "VERESİYE", Fmt.Tl(abs), true, false);
                     if (sale.CustomerId > 0)
                     {
@@ -254,7 +253,7 @@ namespace Talrivo.Desktop.Printing
                         if (c != null) yield return ReceiptLine.Row("GÜNCEL BORÇ", Fmt.Tl(c.BalanceKurus), true, false);
                     }
                     break;
-                case "KART":
+                case PaymentTypes.Card:
                     yield return ReceiptLine.Row(isReturn ? "KARTA İADE" : "KART", Fmt.Tl(abs), true, false);
                     break;
                 default:
@@ -745,8 +744,8 @@ namespace Talrivo.Desktop.Printing
             {
                 Write(ms, 0x1B, 0x40);
                 SelectTurkish(ms, s);
-                byte[] labels = Encoding.ASCII.GetBytes("Kod sayfasi testi (" + s.EscPosCodePage + ")\nDogru okunan satirin numarasini\n'ESC t komut no' alanina yazin.\n\n");
-                ms.Write(labels, 0, labels.Length);
+                byte[] intro = Encoding.ASCII.GetBytes("Kod sayfasi testi (" + s.EscPosCodePage + ")\nDogru okunan satirin numarasini\n'ESC t komut no' alanina yazin.\n\n");
+                ms.Write(intro, 0, intro.Length);
                 // Tries every ESC t value from 0 to 63 on the same Turkish sample. The operator
                 // picks the row that prints correctly.
                 for (int cp = 0; cp < 64; cp++)
@@ -879,11 +878,11 @@ namespace Talrivo.Desktop.Printing
         {
             using (Font font = new Font(ReceiptFace(), 19f, FontStyle.Bold, GraphicsUnit.Pixel))
             using (var measure = new Bitmap(1, 1))
-            using (Graphics mg = Graphics.FromImage(measure))
+            using (Graphics measuring = Graphics.FromImage(measure))
             {
                 // GenericTypographic measures without the extra padding, so the wrap decision
                 // matches the actual glyph widths.
-                float Width(string t) => mg.MeasureString(t, font, int.MaxValue, StringFormat.GenericTypographic).Width;
+                float Width(string t) => measuring.MeasureString(t, font, int.MaxValue, StringFormat.GenericTypographic).Width;
                 var parts = new List<string>();
                 StringBuilder run = new StringBuilder();
                 foreach (string word in text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))

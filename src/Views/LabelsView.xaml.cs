@@ -230,7 +230,7 @@ namespace Talrivo.Desktop.Views
             var item = ((QueueGrid.SelectedItem as QueueRow)?.Item)
                        ?? LabelQueue.Items.FirstOrDefault()?.Item
                        ?? LabelItem.Sample();
-            using (var bitmap = LabelRenderer.Preview(SelectedTemplate, item, dpi: 10, showFrame: true))
+            using (var bitmap = LabelRenderer.Preview(SelectedTemplate, item, pxPerMm: 10, showFrame: true))
                 PreviewImage.Source = BarcodeImages.ToBitmapSource(bitmap);
         }
 

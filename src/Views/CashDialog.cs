@@ -66,7 +66,7 @@ public static class CashDialog
             {
                 moves.Children.Add(new TextBlock
                 {
-                    Text = $"{Fmt.Local(move.CreatedAt):HH:mm}  {CashKinds.Label(move.Kind)}  {(move.Kind == "out" ? "−" : "")}{Fmt.Tl(move.AmountKurus)}" + (move.Note.Length == 0 ? "" : $"  ·  {move.Note}"),
+                    Text = $"{Fmt.Local(move.CreatedAt):HH:mm}  {CashKinds.Label(move.Kind)}  {(move.Kind == CashKinds.Out ? "−" : "")}{Fmt.Tl(move.AmountKurus)}" + (move.Note.Length == 0 ? "" : $"  ·  {move.Note}"),
                     Margin = new Thickness(0, 2, 0, 0),
                     TextTrimming = TextTrimming.CharacterEllipsis,
                 });
@@ -95,7 +95,7 @@ public static class CashDialog
             {
                 // The opening amount is recorded without asking for a note; other moves ask for
                 // one, and a cancelled note becomes an empty string.
-                string note = kind == "open" ? "" : (Dialogs.Prompt(window, title, "Açıklama (ör. ekmekçi ödemesi, fatura)", "") ?? "");
+                string note = kind == CashKinds.Open ? "" : (Dialogs.Prompt(window, title, "Açıklama (ör. ekmekçi ödemesi, fatura)", "") ?? "");
                 CashRepository.Add(kind, amount.Value, note);
                 status.Foreground = Brand;
                 status.Text = $"{CashKinds.Label(kind)} kaydedildi: {Fmt.Tl(amount.Value)}";
@@ -134,7 +134,7 @@ public static class CashDialog
             {
                 // The count is stored before printing, so it stays recorded even if printing
                 // fails.
-                CashRepository.Add("count", countedKurus.Value, "Gün sonu");
+                CashRepository.Add(CashKinds.Count, countedKurus.Value, "Gün sonu");
             }
 
             try
@@ -157,9 +157,9 @@ public static class CashDialog
         }
 
         var row = new WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
-        row.Children.Add(Action("Açılış tutarı", false, () => MoveDialog("open", "Gün başı", "Kasadaki açılış parası (TL)")));
-        row.Children.Add(Action("Para girişi", false, () => MoveDialog("in", "Para girişi", "Kasaya konan tutar (TL)")));
-        row.Children.Add(Action("Para çıkışı / masraf", false, () => MoveDialog("out", "Para çıkışı", "Kasadan alınan tutar (TL)")));
+        row.Children.Add(Action("Açılış tutarı", false, () => MoveDialog(CashKinds.Open, "Gün başı", "Kasadaki açılış parası (TL)")));
+        row.Children.Add(Action("Para girişi", false, () => MoveDialog(CashKinds.In, "Para girişi", "Kasaya konan tutar (TL)")));
+        row.Children.Add(Action("Para çıkışı / masraf", false, () => MoveDialog(CashKinds.Out, "Para çıkışı", "Kasadan alınan tutar (TL)")));
         row.Children.Add(Action("Çekmeceyi aç", false, OpenDrawer));
         row.Children.Add(Action("Gün sonu (Z raporu)", true, ZReport));
 

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Talrivo.Desktop.Audio;
 using Talrivo.Desktop.Data;
-using Talrivo.Desktop.Printing;
 using Talrivo.Desktop.Ui;
 
 namespace Talrivo.Desktop.Views;
@@ -220,8 +219,8 @@ public static class CustomerDialogs
             return false;
 
         // A cancelled description prompt still adds the debt, with an empty note.
-        var not = Dialogs.Prompt(owner, "Borç ekle", "Açıklama (isteğe bağlı)", "Devreden borç") ?? "";
-        CustomerRepository.AddDebt(customer.Id, kurus, not.Trim());
+        var note = Dialogs.Prompt(owner, "Borç ekle", "Açıklama (isteğe bağlı)", "Devreden borç") ?? "";
+        CustomerRepository.AddDebt(customer.Id, kurus, note.Trim());
         return true;
     }
 

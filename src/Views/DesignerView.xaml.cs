@@ -110,7 +110,7 @@ public partial class DesignerView : UserControl
 
         // With no fields there is nothing to keep, so the ready layout is used without asking.
         // Cancel gives null and aborts before anything changes.
-        var relayout = _current.Fields.Count == 0 ? (bool?)true
+        var relayout = _current.Fields.Count == 0 ? true
             : MessageBox.Show(Window.GetWindow(this),
                 "Alanlar yeni boyuta otomatik yerleştirilsin mi?\n\nEvet: hazır yerleşim\nHayır: mevcut alanlar orantılı büyütülüp küçültülür",
                 "Talrivo", MessageBoxButton.YesNoCancel, MessageBoxImage.Question) switch
@@ -282,17 +282,17 @@ public partial class DesignerView : UserControl
     /// unchanged when nothing is selected.
     /// </summary>
     private void OnAlignHCenter(object s, RoutedEventArgs e) => Align(x: _current is { } a && _selected is { } b
-        ? (a.WidthMm - b.W) / 2 : (double?)null);
+        ? (a.WidthMm - b.W) / 2 : null);
     /// <summary>
     /// Leaves a 1 mm margin, the same as Align left and top use.
     /// </summary>
     private void OnAlignRight(object s, RoutedEventArgs e) => Align(x: _current is { } c && _selected is { } d
-        ? c.WidthMm - d.W - 1 : (double?)null);
+        ? c.WidthMm - d.W - 1 : null);
     private void OnAlignTop(object s, RoutedEventArgs e) => Align(y: 1);
     private void OnAlignVCenter(object s, RoutedEventArgs e) => Align(y: _current is { } a && _selected is { } b
-        ? (a.HeightMm - b.H) / 2 : (double?)null);
+        ? (a.HeightMm - b.H) / 2 : null);
     private void OnAlignBottom(object s, RoutedEventArgs e) => Align(y: _current is { } c && _selected is { } d
-        ? c.HeightMm - d.H - 1 : (double?)null);
+        ? c.HeightMm - d.H - 1 : null);
 
     private void Align(double? x = null, double? y = null)
     {
@@ -309,21 +309,21 @@ public partial class DesignerView : UserControl
     {
         var selected = field == _selected;
         UIElement body;
-        if (field.Kind == "barcode")
+        if (field.Kind == FieldKinds.Barcode)
         {
             using var bmp = BarcodeImages.Render(_sample.Barcode,
                 Math.Max(60, (int)(field.W * 8)), Math.Max(20, (int)(field.H * 8)));
             body = new Image { Source = BarcodeImages.ToBitmapSource(bmp), Stretch = Stretch.Fill };
         }
-        else if (field.Kind == "domestic" || field.Invert)
+        else if (field.Kind == FieldKinds.Domestic || field.Invert)
         {
             using var bmp = LabelRenderer.FieldPreview(field, _sample, 12);
             body = new Image { Source = BarcodeImages.ToBitmapSource(bmp), Stretch = Stretch.Fill };
         }
-        else if (field.Kind == "logo")
+        else if (field.Kind == FieldKinds.Logo)
         {
             // Logo alanı: kayıtlı kurum logosu; yoksa gri "Logo" yazısı.
-            using var img = Services.Shop.Logo();
+            using var img = Shop.Logo();
             // ToBitmapSource makes a frozen copy before the using block disposes img.
             body = img != null
                 ? new Image { Source = BarcodeImages.ToBitmapSource(img), Stretch = Stretch.Uniform }
@@ -340,12 +340,12 @@ public partial class DesignerView : UserControl
             var dipPerPt = 96.0 / 72;
             // This is zoom divided by true DIP per mm, so text scales with the canvas. For
             // example, 8 pt at zoom 5 gives 8 × 1.333 × 1.323 ≈ 14.1 DIP, with a floor of 4.
-            var dipPerMm = s / 3.7795275590551185;
+            var zoomFactor = s / DipPerMm;
             var tb = new TextBlock
             {
                 Text = LabelRenderer.FieldText(field, _sample),
                 FontFamily = new FontFamily("Arial"),
-                FontSize = Math.Max(4, field.FontSize * dipPerPt * dipPerMm),
+                FontSize = Math.Max(4, field.FontSize * dipPerPt * zoomFactor),
                 FontWeight = field.Bold ? FontWeights.Bold : FontWeights.Normal,
                 TextAlignment = field.Align switch
                 {
@@ -355,10 +355,10 @@ public partial class DesignerView : UserControl
                 },
                 TextWrapping = TextWrapping.Wrap,
                 TextTrimming = TextTrimming.CharacterEllipsis,
-                VerticalAlignment = field.Kind is "price" or "oldPrice"
+                VerticalAlignment = field.Kind is FieldKinds.Price or FieldKinds.OldPrice
                     ? VerticalAlignment.Center : VerticalAlignment.Top
             };
-            if (field.Kind == "oldPrice")
+            if (field.Kind == FieldKinds.OldPrice)
                 tb.TextDecorations = TextDecorations.Strikethrough;
             body = tb;
         }
@@ -511,8 +511,8 @@ public partial class DesignerView : UserControl
         if (_selected is { } f)
         {
             KindBox.SelectedItem = KindBox.Items.OfType<KindOption>().FirstOrDefault(k => k.Kind == f.Kind);
-            TextBoxField.Text = f.Kind == "note" ? AppSettings.Current.LabelNote : f.Text;
-            TextBoxField.IsEnabled = f.Kind == "custom";
+            TextBoxField.Text = f.Kind == FieldKinds.Note ? AppSettings.Current.LabelNote : f.Text;
+            TextBoxField.IsEnabled = f.Kind == FieldKinds.Custom;
             XBox.Text = Num(f.X);
             YBox.Text = Num(f.Y);
             WBox.Text = Num(f.W);
@@ -530,8 +530,8 @@ public partial class DesignerView : UserControl
         if (_syncing || _selected == null || _current == null) return;
         if (KindBox.SelectedItem is KindOption k) _selected.Kind = k.Kind;
         // Note text comes from AppSettings.LabelNote, so the note's own Text is left alone.
-        if (_selected.Kind != "note") _selected.Text = TextBoxField.Text;
-        TextBoxField.IsEnabled = _selected.Kind == "custom";
+        if (_selected.Kind != FieldKinds.Note) _selected.Text = TextBoxField.Text;
+        TextBoxField.IsEnabled = _selected.Kind == FieldKinds.Custom;
         // Typed position and size are clamped only to the label's width and height, not to width
         // minus the field size. The minimum size here is 1 mm.
         if (TryNum(XBox.Text, out var x)) _selected.X = Clamp(x, 0, _current.WidthMm);
@@ -570,21 +570,21 @@ public partial class DesignerView : UserControl
             Y = 1,
             W = Math.Min(k.Kind switch
             {
-                "barcode" => 30,
-                "domestic" => 9,
+                FieldKinds.Barcode => 30,
+                FieldKinds.Domestic => 9,
                 _ => 25
             }, t.WidthMm - 2),
             H = k.Kind switch
             {
-                "barcode" => 8,
-                "price" => 9,
-                "domestic" => 13,
+                FieldKinds.Barcode => 8,
+                FieldKinds.Price => 9,
+                FieldKinds.Domestic => 13,
                 _ => 5
             },
-            FontSize = k.Kind == "price" ? 16 : 8,
-            Bold = k.Kind is "price" or "name" or "market" or "note",
-            Invert = k.Kind == "market",
-            Text = k.Kind == "custom" ? "Yazı" : ""
+            FontSize = k.Kind == FieldKinds.Price ? 16 : 8,
+            Bold = k.Kind is FieldKinds.Price or FieldKinds.Name or FieldKinds.Market or FieldKinds.Note,
+            Invert = k.Kind == FieldKinds.Market,
+            Text = k.Kind == FieldKinds.Custom ? "Yazı" : ""
         };
         t.Fields.Add(f);
         _selected = f;

@@ -101,7 +101,7 @@ public static class Dialogs
                 : Brushes.Firebrick;
 
             // The remainder is 0 for invalid, zero or sufficient cash, which keeps the card button
-            // disabled exactly when CashPart would refuse.
+            // disabled exactly when PayRestByCard would refuse.
             var remaining = paid is > 0 && paid < totalKurus ? totalKurus - paid.Value : 0L;
             restByCard.IsEnabled = remaining > 0;
             restByCard.Style = (Style)Application.Current.FindResource(remaining > 0 ? "PrimaryButton" : "GhostButton");
@@ -118,7 +118,7 @@ public static class Dialogs
         }
 
         // The remainder goes through as card. F5 is the keyboard spelling of the same thing.
-        void CashPart()
+        void PayRestByCard()
         {
             var paid = Fmt.ParseTl(paidBox.Text);
             if (paid is not > 0 || paid >= totalKurus) return;
@@ -131,14 +131,14 @@ public static class Dialogs
         {
             if (e.Key == Key.Return) Finish();
         };
-        restByCard.Click += (_, _) => CashPart();
+        restByCard.Click += (_, _) => PayRestByCard();
         // This is PreviewKeyDown on the window, so F5 is seen even while the text box has focus.
         // Marking it handled stops it from reaching the box.
         window.PreviewKeyDown += (_, e) =>
         {
             if (e.Key != Key.F5) return;
             e.Handled = true;
-            CashPart();
+            PayRestByCard();
         };
 
         // Quick amounts. "Tam" sets exactly what is owed so the change prints as 0,00.

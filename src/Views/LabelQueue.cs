@@ -25,7 +25,7 @@ namespace Talrivo.Desktop.Views
         /// </summary>
         public static void Log(string line)
         {
-            History.Insert(0, System.DateTime.Now.ToString("HH:mm") + "  " + line);
+            History.Insert(0, DateTime.Now.ToString("HH:mm") + "  " + line);
             while (History.Count > 12) History.RemoveAt(History.Count - 1);
         }
     }

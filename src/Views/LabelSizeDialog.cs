@@ -7,11 +7,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Talrivo.Desktop.Data;
 using Talrivo.Desktop.Printing;
 using Color = System.Windows.Media.Color;
-using DrawingPoint = System.Drawing.Point;
-using DrawingRectangle = System.Drawing.Rectangle;
 
 public sealed class LabelSizeChoice
 {
@@ -69,7 +66,7 @@ public static class LabelSizeDialog
         showButton.MinWidth = 90;
         showButton.Height = 36;
 
-        var preview_panel = new Border
+        var previewPanel = new Border
         {
             Background = new System.Windows.Media.SolidColorBrush(Color.FromRgb(242, 245, 243)), CornerRadius = new CornerRadius(12), Padding = new Thickness(14),
             Margin = new Thickness(16, 10, 0, 0),
@@ -239,9 +236,9 @@ public static class LabelSizeDialog
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(470) });
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         var left = new StackPanel { Children = { tabs, customRow } };
-        System.Windows.Controls.Grid.SetColumn(preview_panel, 1);
+        System.Windows.Controls.Grid.SetColumn(previewPanel, 1);
         body.Children.Add(left);
-        body.Children.Add(preview_panel);
+        body.Children.Add(previewPanel);
 
         var ok = Dialogs.Button("Bu boyutu kullan", primary: true);
         var no = Dialogs.Button("Vazgeç", primary: false);

@@ -72,11 +72,11 @@ namespace Talrivo.Desktop.Views
         /// </summary>
         private void UpdateReceiptPreview()
         {
-            var kind = TagOf(CodeKindBox) ?? "sale";
+            var kind = TagOf(CodeKindBox) ?? ReceiptCodes.Sale;
 
-            var code = kind == "whatsapp" || kind == "link";
+            var code = kind == ReceiptCodes.WhatsApp || kind == ReceiptCodes.Link;
             CodeTextPanel.Visibility = code ? Visibility.Visible : Visibility.Collapsed;
-            CodeTextLabel.Text = kind == "whatsapp"
+            CodeTextLabel.Text = kind == ReceiptCodes.WhatsApp
                 ? "WhatsApp numarası (boş = market telefonu)"
                 : "Bağlantı (ör. instagram.com/marketim)";
 
@@ -95,9 +95,9 @@ namespace Talrivo.Desktop.Views
                 // The sample sale is drawn with the unsaved form values, so the preview shows what
                 // a print would look like after saving. An exception here only clears the image
                 // and shows its message.
-                using var bitmap = Talrivo.Desktop.Printing.ReceiptPrinter.Render(
-                    Talrivo.Desktop.Printing.ReceiptPrinter.SampleSale(), previewSettings, false);
-                ReceiptPreviewImage.Source = Talrivo.Desktop.Printing.BarcodeImages.ToBitmapSource(bitmap);
+                using var bitmap = ReceiptPrinter.Render(
+                    ReceiptPrinter.SampleSale(), previewSettings, false);
+                ReceiptPreviewImage.Source = BarcodeImages.ToBitmapSource(bitmap);
 
                 // The text style fits 32 characters on paper of 58 mm or less, and 48 on wider
                 // paper.
@@ -114,11 +114,11 @@ namespace Talrivo.Desktop.Views
 
                 // A null code result for WhatsApp means no number could be found either in the
                 // field or in the shop phone.
-                if (kind == "whatsapp" && Talrivo.Desktop.Printing.ReceiptCodes.For(previewSettings, null) == null)
+                if (kind == ReceiptCodes.WhatsApp && ReceiptCodes.For(previewSettings, null) == null)
                 {
                     ReceiptPreviewNote.Text += "\nWhatsApp numarası yok: market telefonunu girin veya numara yazın.";
                 }
-                if (kind == "link" && previewSettings.ReceiptCodeText.Trim().Length == 0)
+                if (kind == ReceiptCodes.Link && previewSettings.ReceiptCodeText.Trim().Length == 0)
                 {
                     ReceiptPreviewNote.Text += "\nKarekod için bir bağlantı yazın.";
                 }
@@ -148,7 +148,7 @@ namespace Talrivo.Desktop.Views
             s.ReceiptShowLogo = LogoBox.IsChecked == true;
             s.CashDrawerKick = DrawerBox.IsChecked == true;
             s.ReceiptLogoPath = LogoPathBox.Text.Trim();
-            s.ReceiptCode = TagOf(CodeKindBox) ?? "sale";
+            s.ReceiptCode = TagOf(CodeKindBox) ?? ReceiptCodes.Sale;
             s.ReceiptCodeText = CodeTextBox.Text.Trim();
             s.ReceiptCodeCaption = CodeCaptionBox.Text.Trim();
             s.ReceiptHeader = HeaderBox.Text.Trim();
@@ -288,7 +288,7 @@ namespace Talrivo.Desktop.Views
 
             using (var image = LabelRenderer.PreviewOnPrinter(template, LabelItem.Sample(), rotation))
             {
-                OrientationImage.Source = Talrivo.Desktop.Printing.BarcodeImages.ToBitmapSource(image);
+                OrientationImage.Source = BarcodeImages.ToBitmapSource(image);
             }
 
             var (width, height) = LabelPrinter.PageSize(template, rotation);
@@ -313,10 +313,10 @@ namespace Talrivo.Desktop.Views
                         if (driver is { } actual)
                         {
                             var actualText = LabelSizes.SizeText(
-                                Math.Round(actual.Item1, 1), Math.Round(actual.Item2, 1));
+                                Math.Round(actual.W, 1), Math.Round(actual.H, 1));
                             // The driver page counts as accepted when each side is within 1 mm of
                             // the requested size.
-                            notes.Add(Math.Abs(actual.Item1 - width) < 1 && Math.Abs(actual.Item2 - height) < 1
+                            notes.Add(Math.Abs(actual.W - width) < 1 && Math.Abs(actual.H - height) < 1
                                 ? $"Sürücü bu sayfayı kabul ediyor ({actualText})."
                                 : $"Uyarı: sürücü sayfayı {actualText} yapıyor; yazıcı bu genişliği "
                                   + "basamıyor olabilir. Etiket yan takılıysa 90° döndürün.");

@@ -135,7 +135,7 @@ namespace Talrivo.Desktop.Views
             SuggestionBox.Visibility = Visibility.Visible;
             SuggestionText.Text = _suggestion == null
                 ? "Bu barkod için öneri bulunamadı; bilgileri elle girin."
-                : $"{_suggestion.Name}{(_suggestion.PriceKurus > 0 ? $"  ·  Önerilen fiyat: {Fmt.Tl((long)_suggestion.PriceKurus!)}" : "")}";
+                : $"{_suggestion.Name}{(_suggestion.PriceKurus > 0 ? $"  ·  Önerilen fiyat: {Fmt.Tl(_suggestion.PriceKurus!.Value)}" : "")}";
 
             // Ad boşsa öneri doğrudan uygulanır.
             // Fiyat boşken de doldurur; biri oradayken dokunmaz.

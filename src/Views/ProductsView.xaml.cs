@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -30,7 +29,7 @@ namespace Talrivo.Desktop.Views
             _searchDelay.Tick += (_, _) => { _searchDelay.Stop(); Refresh(); };
             // Repository changes from anywhere, including this view's own save and delete, are
             // marshalled onto the UI thread before refreshing.
-            ProductRepository.Changed += () => Dispatcher.BeginInvoke((Action)Refresh);
+            ProductRepository.Changed += () => Dispatcher.BeginInvoke(Refresh);
             Loaded += (_, _) => Refresh();
         }
 

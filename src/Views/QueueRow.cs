@@ -2,20 +2,9 @@ namespace Talrivo.Desktop.Views;
 
 using System;
 using System.ComponentModel;
-using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Windows;
-using System.Windows.Controls;
-using Talrivo.Desktop.Data;
 using Talrivo.Desktop.Printing;
 using Talrivo.Desktop.Ui;
-using Button = System.Windows.Controls.Button;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Grid = System.Windows.Controls.Grid;
-using ListView = System.Windows.Controls.ListView;
-using Orientation = System.Windows.Controls.Orientation;
-using RowDefinition = System.Windows.Controls.RowDefinition;
 
 /// <summary>
 /// Toplu etiket basım kuyruğu: her ürün için adet.

@@ -19,7 +19,7 @@ namespace Talrivo.Desktop.Views
 
             // Changed may be raised off the UI thread, so the refresh is queued on the dispatcher
             // before it touches any control.
-            SaleRepository.Changed += () => Dispatcher.BeginInvoke((Action)Refresh);
+            SaleRepository.Changed += () => Dispatcher.BeginInvoke(Refresh);
             // Sales recorded while the view was hidden show up as soon as it becomes visible
             // again.
             IsVisibleChanged += (_, _) => { if (IsVisible) Refresh(); };
@@ -32,13 +32,13 @@ namespace Talrivo.Desktop.Views
         {
             // The pickers may be set in either order, so the earlier date becomes the start; a
             // reversed range still reports the same days.
-            var a = From.Date <= To.Date ? From.Date : To.Date;
-            var b = From.Date <= To.Date ? To.Date : From.Date;
-            var start = Fmt.DayStartMs(a);
+            var first = From.Date <= To.Date ? From.Date : To.Date;
+            var last = From.Date <= To.Date ? To.Date : From.Date;
+            var start = Fmt.DayStartMs(first);
             // The end is the start of the day after the later date, so the range covers the whole
             // last day; for 3 to 5 March it runs from 3 March 00:00 up to, not including, 6 March
             // 00:00.
-            var end = Fmt.DayStartMs(b.AddDays(1));
+            var end = Fmt.DayStartMs(last.AddDays(1));
 
             var summary = SaleRepository.Summary(start, end);
             TotalText.Text = Fmt.Tl(summary.TotalKurus);
@@ -95,7 +95,7 @@ namespace Talrivo.Desktop.Views
             }).ToList();
 
             // A split payment gets an extra first line showing the card and cash parts.
-            if (sale.PaymentType == "PARCALI")
+            if (sale.PaymentType == PaymentTypes.Split)
             {
                 lines.Insert(0, new TextBlock
                 {
@@ -207,21 +207,21 @@ namespace Talrivo.Desktop.Views
 
         private void OnExportCsv(object sender, RoutedEventArgs e)
         {
-            var a = From.Date <= To.Date ? From.Date : To.Date;
-            var b = From.Date <= To.Date ? To.Date : From.Date;
+            var first = From.Date <= To.Date ? From.Date : To.Date;
+            var last = From.Date <= To.Date ? To.Date : From.Date;
 
             var dialog = new Microsoft.Win32.SaveFileDialog
             {
                 Filter = "CSV (*.csv)|*.csv",
-                FileName = $"talrivo-satis-{a:yyyyMMdd}-{b:yyyyMMdd}.csv",
+                FileName = $"talrivo-satis-{first:yyyyMMdd}-{last:yyyyMMdd}.csv",
             };
             if (dialog.ShowDialog(Window.GetWindow(this)) != true)
             {
                 return;
             }
 
-            var start = Fmt.DayStartMs(a);
-            var end = Fmt.DayStartMs(b.AddDays(1));
+            var start = Fmt.DayStartMs(first);
+            var end = Fmt.DayStartMs(last.AddDays(1));
             // The header row, the ';' separator and the UTF-8 byte order mark are written so
             // spreadsheet programs set to Turkish open the file correctly.
             var csv = new System.Text.StringBuilder("fis;saat;kaynak;odeme;tutar;durum;nakit;kart\r\n");

@@ -212,8 +212,8 @@ public static class SaleDialogs
 
         // A negative total means this record is itself a return. Refunding it again is blocked.
         var returned = sale.TotalKurus < 0;
-        var head = Talrivo.Desktop.Data.PaymentTypes.Label(sale.PaymentType) + "  ·  " + Fmt.Tl(sale.TotalKurus)
-                   + (sale.PaymentType == "PARCALI" ? $"  (kart {Fmt.Tl(sale.CardKurus)} · nakit {Fmt.Tl(sale.CashPartKurus)})" : "")
+        var head = PaymentTypes.Label(sale.PaymentType) + "  ·  " + Fmt.Tl(sale.TotalKurus)
+                   + (sale.PaymentType == PaymentTypes.Split ? $"  (kart {Fmt.Tl(sale.CardKurus)} · nakit {Fmt.Tl(sale.CashPartKurus)})" : "")
                    + (!string.IsNullOrWhiteSpace(sale.CustomerName) ? "  ·  " + sale.CustomerName : "")
                    + (sale.DiscountKurus > 0 ? $"  ·  indirim {Fmt.Tl(sale.DiscountKurus)}" : "");
         if (returned && SaleNotes.ReturnOf(sale.Note) is { } original)
@@ -261,7 +261,7 @@ public static class SaleDialogs
         {
             var go = MessageBox.Show(w,
                 $"Fiş #{sale.Id} iptal edilsin mi? Stok geri eklenir"
-                + (sale.PaymentType == "VERESIYE" ? ", veresiye borcu silinir." : "."),
+                + (sale.PaymentType == PaymentTypes.Credit ? ", veresiye borcu silinir." : "."),
                 "Talrivo", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (go != MessageBoxResult.Yes) return;
             SaleRepository.Cancel(sale.Id);
@@ -307,7 +307,7 @@ public static class SaleDialogs
 
         var total = new TextBlock { FontSize = 18, FontWeight = FontWeights.Bold, Foreground = Brand, Margin = new Thickness(0, 12, 0, 0) };
         // Card room left in a mixed sale = card part minus whatever earlier returns already refunded to it.
-        var cardLeft = sale.PaymentType == "PARCALI"
+        var cardLeft = sale.PaymentType == PaymentTypes.Split
             ? Math.Max(0, sale.CardKurus - SaleRepository.CardRefunded(sale.Id)) : 0L;
         // Refund price per unit after the sale's discount share, rounded away from zero to whole
         // kuruş. For example, 250 × 0.9 gives 225, and 333 × 0.9 = 299.7 gives 300.
@@ -316,14 +316,14 @@ public static class SaleDialogs
         // The card takes the refund first, up to what is left on it; the rest is cash. For
         // example, with 2000 card room, a 2500 refund is 2000 to card and 500 cash. This is always
         // 0 for sales that were not PARCALI.
-        long Refund(long refund) => Math.Min(refund, cardLeft);      // what goes back to the card
+        long ToCard(long refund) => Math.Min(refund, cardLeft);      // what goes back to the card
 
         void Recalc()
         {
             var refund = Total();
             total.Text = "İade tutarı: " + Fmt.Tl(refund)
-                         + (sale.PaymentType == "PARCALI" && refund > 0
-                             ? $"  (karta {Fmt.Tl(Refund(refund))} · nakit {Fmt.Tl(refund - Refund(refund))})" : "");
+                         + (sale.PaymentType == PaymentTypes.Split && refund > 0
+                             ? $"  (karta {Fmt.Tl(ToCard(refund))} · nakit {Fmt.Tl(refund - ToCard(refund))})" : "");
         }
 
         foreach (var line in sale.Items)
@@ -349,9 +349,9 @@ public static class SaleDialogs
         // How the money goes back depends on how it was paid.
         var note = sale.PaymentType switch
         {
-            "KART" => "Ödeme kartla yapılmıştı: iade tutarını POS cihazından karta iade edin.",
-            "PARCALI" => $"Ödeme nakit + kartla yapılmıştı (kart {Fmt.Tl(sale.CardKurus)}, nakit {Fmt.Tl(sale.CashPartKurus)}): iade önce POS cihazından karta yapılır, kalanı kasadan nakit verilir.",
-            "VERESIYE" => $"Veresiye satıştı: tutar {sale.CustomerName} borcundan düşülür.",
+            PaymentTypes.Card => "Ödeme kartla yapılmıştı: iade tutarını POS cihazından karta iade edin.",
+            PaymentTypes.Split => $"Ödeme nakit + kartla yapılmıştı (kart {Fmt.Tl(sale.CardKurus)}, nakit {Fmt.Tl(sale.CashPartKurus)}): iade önce POS cihazından karta yapılır, kalanı kasadan nakit verilir.",
+            PaymentTypes.Credit => $"Veresiye satıştı: tutar {sale.CustomerName} borcundan düşülür.",
             _ => "Ödeme nakitti: iade tutarını kasadan verin.",
         };
         var all = Dialogs.Button("Tümünü iade", primary: false);
@@ -398,7 +398,7 @@ public static class SaleDialogs
             {
                 PaymentType = sale.PaymentType,
                 PaidKurus = lines.Sum(l => l.LineTotalKurus),
-                CardKurus = -Refund(-lines.Sum(l => l.LineTotalKurus)),
+                CardKurus = -ToCard(-lines.Sum(l => l.LineTotalKurus)),
                 CustomerId = sale.CustomerId,
                 CustomerName = sale.CustomerName,
                 Note = SaleNotes.Return(sale.Id),
@@ -413,9 +413,9 @@ public static class SaleDialogs
                 var line = $"İade #{result.SaleId} kaydedildi · {Fmt.Tl(-record.TotalKurus)} ";
                 var how = record.PaymentType switch
                 {
-                    "KART" => "karta iade edilecek",
-                    "PARCALI" => $"iade edilecek: {Fmt.Tl(-record.CardKurus)} karta, {Fmt.Tl(-record.CashPartKurus)} nakit",
-                    "VERESIYE" => "borçtan düşüldü",
+                    PaymentTypes.Card => "karta iade edilecek",
+                    PaymentTypes.Split => $"iade edilecek: {Fmt.Tl(-record.CardKurus)} karta, {Fmt.Tl(-record.CashPartKurus)} nakit",
+                    PaymentTypes.Credit => "borçtan düşüldü",
                     _ => "nakit verilecek",
                 };
                 message = line + how + (result.PrintError is null ? "" : " · Fiş yazdırılamadı: " + result.PrintError);

@@ -14,7 +14,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Talrivo.Desktop.Audio;
 using Talrivo.Desktop.Data;
-using Talrivo.Desktop.License;
 using Talrivo.Desktop.Printing;
 using Talrivo.Desktop.Services;
 using Talrivo.Desktop.Ui;
@@ -70,8 +69,8 @@ public partial class SalesView : UserControl
 
         // Repository events may arrive off the UI thread, so the rebuild is marshalled to the
         // Dispatcher.
-        ProductRepository.Changed += () => Dispatcher.BeginInvoke((System.Action)ReloadQuick);
-        ProductImages.Changed += () => Dispatcher.BeginInvoke((System.Action)ReloadQuick);
+        ProductRepository.Changed += () => Dispatcher.BeginInvoke(ReloadQuick);
+        ProductImages.Changed += () => Dispatcher.BeginInvoke(ReloadQuick);
 
         ApplyQuickVisibility();
         SwitchCart(0);
@@ -392,7 +391,7 @@ public partial class SalesView : UserControl
             });
         }
 
-        QuickPanel.Children.Add(AddTile(favorites.Any(p => ProductImages.Get(p.Barcode) != null)));
+        QuickPanel.Children.Add(AddTile(anyPicture));
     }
 
     /// <summary>Bütün karolar aynı boyda.</summary>
@@ -639,7 +638,7 @@ public partial class SalesView : UserControl
         if (CartGrid.SelectedItem is not CartLine line) return;
         var suffix = line.IsWeighed ? "Kilogram (ör. 0,750)" : "Adet";
         var current = line.IsWeighed
-            ? ((decimal)line.QuantityMilli / 1000m).ToString("0.000", Fmt.Tr)
+            ? (line.QuantityMilli / 1000m).ToString("0.000", Fmt.Tr)
             : (line.QuantityMilli / 1000).ToString();
         var raw = Dialogs.Prompt(Window.GetWindow(this), "Miktar", suffix, current);
         // A value that rounds to zero (half a piece) or past the int range leaves the line as it was.
@@ -762,10 +761,10 @@ public partial class SalesView : UserControl
 
     // ---------------------------------------------------------------- ödeme
 
-    private void OnCashClick(object sender, RoutedEventArgs e) => Checkout("NAKIT");
-    private void OnCardClick(object sender, RoutedEventArgs e) => Checkout("KART");
-    private void OnSplitClick(object sender, RoutedEventArgs e) => Checkout("PARCALI");
-    private void OnCreditClick(object sender, RoutedEventArgs e) => Checkout("VERESIYE");
+    private void OnCashClick(object sender, RoutedEventArgs e) => Checkout(PaymentTypes.Cash);
+    private void OnCardClick(object sender, RoutedEventArgs e) => Checkout(PaymentTypes.Card);
+    private void OnSplitClick(object sender, RoutedEventArgs e) => Checkout(PaymentTypes.Split);
+    private void OnCreditClick(object sender, RoutedEventArgs e) => Checkout(PaymentTypes.Credit);
 
     private void Checkout(string paymentType)
     {
@@ -780,22 +779,22 @@ public partial class SalesView : UserControl
         long cardKurus = 0;
         Customer? customer = null;
 
-        if (paymentType == "NAKIT" || paymentType == "PARCALI")
+        if (paymentType == PaymentTypes.Cash || paymentType == PaymentTypes.Split)
         {
             var owner = Window.GetWindow(this);
-            var tender = paymentType == "NAKIT"
+            var tender = paymentType == PaymentTypes.Cash
                 ? Dialogs.Payment(owner, total)
                 : Dialogs.SplitPayment(owner, total);
             if (tender == null) { FocusScan(); return; }
 
             // Kart hiç geçmediyse düz nakit satışı olsun.
-            paymentType = tender.CardKurus > 0 ? "PARCALI" : "NAKIT";
+            paymentType = tender.CardKurus > 0 ? PaymentTypes.Split : PaymentTypes.Cash;
             cardKurus = tender.CardKurus;
             // Paid can exceed the total for cash. The change is derived from the difference after
             // saving, for example 200,00 paid on 185,50 gives 14,50.
             paid = tender.CardKurus + tender.CashKurus;
         }
-        else if (paymentType == "VERESIYE")
+        else if (paymentType == PaymentTypes.Credit)
         {
             // Veresiye için müşteri seçilir; seçilmezse satış yapılmaz.
             customer = CustomerDialogs.Pick(Window.GetWindow(this), total);
@@ -819,14 +818,14 @@ public partial class SalesView : UserControl
         // Clearing the cart also drops its discount through OnCartChanged. For that reason the
         // totals used below were captured before this point.
         Cart.Clear();
-        var change = paymentType == "NAKIT" || paymentType == "PARCALI"
+        var change = paymentType == PaymentTypes.Cash || paymentType == PaymentTypes.Split
             ? Math.Max(0, paid - total) : 0;
         LastName.Text = change > 0 ? "Para üstü" : $"Satış #{result.SaleId}";
         LastPrice.Text = change > 0 ? Fmt.Tl(change) : Fmt.Tl(total);
         // The customer is read again after saving so that the shown debt includes this sale.
         var balanceNote = customer != null && CustomerRepository.Get(customer.Id) is { } updated
             ? " · " + updated.Name + " borcu " + Fmt.Tl(updated.BalanceKurus)
-            : sale.PaymentType == "PARCALI" ? " · kart " + Fmt.Tl(sale.CardKurus) + " + nakit " + Fmt.Tl(sale.CashPartKurus) : "";
+            : sale.PaymentType == PaymentTypes.Split ? " · kart " + Fmt.Tl(sale.CardKurus) + " + nakit " + Fmt.Tl(sale.CashPartKurus) : "";
         Status($"Satış #{result.SaleId} tamamlandı · {Fmt.Tl(total)}{balanceNote}" +
                (result.PrintError != null ? " · Fiş yazdırılamadı: " + result.PrintError :
                 result.Printed ? " · Fiş yazdırıldı" : ""));
@@ -996,7 +995,7 @@ public partial class SalesView : UserControl
         return new SaleRecord
         {
             CreatedAt = Db.Now(),
-            PaymentType = "NAKIT",
+            PaymentType = PaymentTypes.Cash,
             PaidKurus = ItemsTotal - discount,
             TotalKurus = ItemsTotal - discount,
             DiscountKurus = discount,
@@ -1068,12 +1067,12 @@ public partial class SalesView : UserControl
             case Key.F2: AddManual(); break;
             case Key.F3: SearchProduct(); break;
             case Key.F4: PriceCheck(); break;
-            case Key.F5: Checkout("PARCALI"); break;
+            case Key.F5: Checkout(PaymentTypes.Split); break;
             case Key.F6: EditDiscount(); break;
             case Key.F7: StartReturn(); break;
-            case Key.F8: Checkout("NAKIT"); break;
-            case Key.F9: Checkout("KART"); break;
-            case Key.F10: Checkout("VERESIYE"); break;
+            case Key.F8: Checkout(PaymentTypes.Cash); break;
+            case Key.F9: Checkout(PaymentTypes.Card); break;
+            case Key.F10: Checkout(PaymentTypes.Credit); break;
             case Key.F11: OpenCash(); break;
             case Key.F12: ClearCart(); break;
 

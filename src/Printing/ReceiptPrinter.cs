@@ -9,7 +9,6 @@ using System.Text;
 using Talrivo.Desktop.Data;
 using Talrivo.Desktop.Services;
 using Talrivo.Desktop.Ui;
-using ZXing.QrCode;
 
 namespace Talrivo.Desktop.Printing
 {
